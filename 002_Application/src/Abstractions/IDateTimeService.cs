@@ -1,0 +1,9 @@
+using System;
+
+namespace Application.Abstractions
+{
+    public interface IDateTimeService
+    {
+        DateTime NowUtc { get; }
+    }
+}

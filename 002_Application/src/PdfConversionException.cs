@@ -1,0 +1,4 @@
+public class PdfConversionException : Exception
+{
+    public PdfConversionException(string message, Exception innerException) : base(message, innerException) { }
+}
