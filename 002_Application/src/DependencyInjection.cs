@@ -18,5 +18,7 @@ public static class DependencyInjection
             configuration.AddOpenBehavior(typeof(QueryCachingBehavior<,>), ServiceLifetime.Transient);
             configuration.AddOpenBehavior(typeof(TransactionBehavior<,>), ServiceLifetime.Transient);
         });
+        services.AddValidatorsFromAssembly(typeof(DependencyInjection).Assembly, includeInternalTypes: true);
+        services.AddAutoMapper(typeof(DependencyInjection).Assembly);
     }
 }

@@ -1,6 +1,7 @@
 using FluentValidation;
 using MediatR;
 using Application.Exceptions;
+using ValidationException = Application.Exceptions.ValidationException;
 
 namespace Application.Behaviours
 {

@@ -2,7 +2,6 @@ using Application.Abstractions;
 using Application.Abstractions.Email;
 using Application.Abstractions.ExternalServiceCommunication;
 using Application.Abstractions.PdfGenerator;
-using Application.Settings;
 using AutoMapper;
 using DinkToPdf;
 using Domain.Entities.MerchantSettings;
@@ -18,8 +17,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using System.IO;
 using Newtonsoft.Json;
-using Application.Abstractions.Dapper;
-using Application.UseCases.Payments.GetPaymentReceipt;
 using Hangfire;
 using Application.UseCases.Payments.VerifyPaymentTransactions;
 

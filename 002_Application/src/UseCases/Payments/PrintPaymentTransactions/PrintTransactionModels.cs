@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Application.UseCases.Payments.VerifyPaymentTransactions;
 
 namespace Application.UseCases.Payments.PrintPaymentTransactions
 

@@ -5,9 +5,9 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions;
 
 public class VerifyPaymentRequest
 {
-    public string? TransactionId { get; init; }
+    public string? TransactionId { get; set; }
 
-    public string? PaymentGateWay { get; init; }
+    public string? PaymentGateWay { get; set; }
 }
 
 public class ElvelixPaymentVerifyPaymentRequest

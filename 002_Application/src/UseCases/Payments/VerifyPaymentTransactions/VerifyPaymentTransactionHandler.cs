@@ -11,7 +11,6 @@ using Domain.Entities.MerchantSettings;
 using Domain.Entities.PaymentProviderSettings;
 using Domain.Entities.PaymentTransactionsLog;
 using Domain.Primitives;
-using Domain.Shared;
 using Hangfire;
 using MediatR;
 using Microsoft.Extensions.Logging;

@@ -1,0 +1,7 @@
+namespace Application.Models
+{
+    /// <summary>
+    /// An email address.
+    /// </summary>
+    public sealed record Email(string Value);
+}
