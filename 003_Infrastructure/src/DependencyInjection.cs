@@ -8,7 +8,10 @@ using Domain.Entities.PaymentProviderSettings;
 using Domain.Entities.MerchantSettings;
 using Domain.Entities.PaymentTransactionsLog;
 using Domain.Abstractions;
+using Application.Abstractions.PdfGenerator;
 using Application.LogsCleanUp;
+using DinkToPdf;
+using DinkToPdf.Contracts;
 using FluentEmail.Smtp;
 using FluentEmail.Razor;
 using Infrastructure.Caching;
@@ -55,9 +58,8 @@ public static class DependencyInjection
     {
         services.AddWkHtmlToPdf(options =>
         {
-             // The executable path is fixed to a Windows install location and is not read from
-             // configuration.
-             options.ExecutablePath = @"C:\Program Files\wkhtmltopdf\bin\wkhtmltopdf.exe";
+             // The executable path is read from configuration.
+             options.ExecutablePath = configuration["WkHtmlToPdf:ExecutablePath"]!;
 
             // Set timeout for PDF generation
             options.TimeoutSeconds = 60;
@@ -73,6 +75,8 @@ public static class DependencyInjection
                 EnableLocalFileAccess = true // Useful for images/styles
             };
         });
+        services.AddSingleton<IConverter, CommandLineConverter>();
+        services.AddScoped<IPdfService, PdfService>();
 
         return services;
     }
@@ -104,12 +108,14 @@ public static class DependencyInjection
         // Use the configuration parameter here
         var connectionString = configuration.GetConnectionString("Database") ??
                               throw new ArgumentNullException(nameof(configuration));
+        // DateTime.Now is written to timestamp columns, as it was on SQL Server.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         // The interceptor is a singleton holding no state, so every context instance reuses the
         // same one.
         services.AddSingleton<Repositories.SoftDeleteInterceptor.SoftDeleteInterceptor>();
         services.AddDbContext<ApplicationDbContext>((sp, options) =>
         {
-            options.UseSqlServer(connectionString, builder =>
+            options.UseNpgsql(connectionString, builder =>
                 {
                     // Retry-on-failure means user-started transactions must run through the
                     // execution strategy, or EF Core throws.

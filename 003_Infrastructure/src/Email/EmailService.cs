@@ -2,6 +2,7 @@ using Application.Abstractions.Email;
 using Application.Models;
 using Dapper;
 using FluentEmail.Core;
+using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using Microsoft.AspNetCore.Components.Web;

@@ -7,8 +7,8 @@ namespace Infrastructure.ExternalServiceCommunication
     public class ApplicationConstants
     {
 
-        public static readonly string RetrieveTransactionLogByTransRefNo = "[dbo].[CollectionSearchPeriod]";
-        public static readonly string GenerateUniqueTransRefNo = "[Payments].[GenerateUniqueTransRefNo]";
+        public static readonly string RetrieveTransactionLogByTransRefNo = "\"dbo\".\"CollectionSearchPeriod\"";
+        public static readonly string GenerateUniqueTransRefNo = "\"Payments\".\"GenerateUniqueTransRefNo\"";
 
     }
 }

@@ -1,4 +1,5 @@
 using Application.Abstractions.ExternalServiceCommunication;
+using Application.Helpers;
 using Application.UseCases.Payments.PostTransaction;
 using Application.UseCases.Payments.VerifyPaymentTransactions;
 using Domain.Entities.PaymentProviderSettings.Model.PaymentProviderRequests.ElvelixPayment;

@@ -5,9 +5,6 @@
  * registration. The collection is returned so startup calls can be chained.
  */
 using Application.Abstractions.ExternalServiceCommunication;
-using Domain.Entities.User;
-using Domain.Helpers;
-using Domain.User;
 using Infrastructure.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;

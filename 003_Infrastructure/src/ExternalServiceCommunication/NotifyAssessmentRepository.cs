@@ -8,7 +8,6 @@
  * throwing.
  */
 using Application.Abstractions.ExternalServiceCommunication;
-using Application.Authentication;
 using Domain.Dtos.AssessmentRepositoryService;
 using Domain.Entities.PaymentProviderSettings;
 using Domain.Entities.PaymentTransactionsLog;

@@ -103,7 +103,7 @@ namespace Infrastructure.ExternalServiceCommunication
         }
 
         /// <summary>
-        /// Returns the PaymentProviderIndex stored on the newest log, ordered by Id, or -1 when
+        /// Returns the PaymentProviderIndex stored on the newest log, ordered by CreatedOn, or -1 when
         /// there is none, so that the next index starts at 0.
         /// </summary>
         private int GetLastLoggedGatewayIndex(string? excludeFailProvider = null)
@@ -116,7 +116,7 @@ namespace Infrastructure.ExternalServiceCommunication
                 // gateway's failed attempts from deciding where the rotation resumes.
                 providerForOnePriority = _dbContext.PaymentTransactionLogs
                         .Where(x => (x.PaymentProviderName != excludeFailProvider) && (x.TransactionStatus == true))
-                        .OrderByDescending(p => p.Id)
+                        .OrderByDescending(p => p.CreatedOn)
                         .FirstOrDefault();
 
                 if (providerForOnePriority is not null)
@@ -130,7 +130,7 @@ namespace Infrastructure.ExternalServiceCommunication
             }
             else
             {
-                providerForOnePriority = _dbContext.PaymentTransactionLogs.OrderByDescending(p => p.Id).FirstOrDefault();
+                providerForOnePriority = _dbContext.PaymentTransactionLogs.OrderByDescending(p => p.CreatedOn).FirstOrDefault();
                 if (providerForOnePriority is not null)
                 {
                     return providerForOnePriority.PaymentProviderIndex;
@@ -154,8 +154,8 @@ namespace Infrastructure.ExternalServiceCommunication
             using IDbTransaction transaction = db.BeginTransaction();
             try
             {
-                string sql = @"INSERT INTO Gateway.PaymentTransactionLogs
-(Id, PaymentProviderIndex, PaymentProviderId, PaymentProviderName, Amount, TransactionReferenceNumber , TransactionStatus, CreatedOn)
+                string sql = @"INSERT INTO ""Gateway"".""PaymentTransactionLogs""
+(""Id"", ""PaymentProviderIndex"", ""PaymentProviderId"", ""PaymentProviderName"", ""Amount"", ""TransactionReferenceNumber"" , ""TransactionStatus"", ""CreatedOn"")
 VALUES(@Id, @PaymentProviderIndex, @ProviderId, @PaymentProviderName, @Amount, @TransactionReferenceNumber, @TransactionStatus, @CreatedOn);";
 
                 var paymentProviderLogid = Guid.NewGuid();
@@ -214,7 +214,7 @@ VALUES(@Id, @PaymentProviderIndex, @ProviderId, @PaymentProviderName, @Amount, @
         /// </summary>
         public async Task<int> GetGatewayFailureCountAsync(string paymentProviderName)
         {
-            var data = await _dbContext.PaymentGatewayFailureLogs
+            var data = await _dbContext.PaymentGatewayFailureLogs.AsNoTracking()
                                         .Where(x => x.PaymentProviderName == paymentProviderName).FirstOrDefaultAsync();
 
             return data?.FailureCount ?? 0;
@@ -222,8 +222,8 @@ VALUES(@Id, @PaymentProviderIndex, @ProviderId, @PaymentProviderName, @Amount, @
 
         /// <summary>
         /// Creates the failure row with a count of 1 on the first failure, and adds 1 to the stored
-        /// count after that. The read goes through EF Core, while the write goes through the Dapper
-        /// transaction.
+        /// count after that. The read goes through EF Core, untracked so that it sees the count the
+        /// last write left, while the write goes through the Dapper transaction.
         /// </summary>
         public async Task IncrementGatewayFailureCountAsync(string paymentProviderName, Guid paymentProviderId)
         {
@@ -233,14 +233,14 @@ VALUES(@Id, @PaymentProviderIndex, @ProviderId, @PaymentProviderName, @Amount, @
             {
                 var defaultFailureCount = 1;
 
-                var chechDataExist = await _dbContext.PaymentGatewayFailureLogs
+                var chechDataExist = await _dbContext.PaymentGatewayFailureLogs.AsNoTracking()
                                         .Where(x => x.PaymentProviderName == paymentProviderName)
                                         .FirstOrDefaultAsync();
 
                 if (chechDataExist is null)
                 {
-                    var sql = @"INSERT INTO Gateway.PaymentGatewayFailureLogs
-(Id, PaymentProviderName, PaymentProviderId, FailureCount , LastUpdatedOn)
+                    var sql = @"INSERT INTO ""Gateway"".""PaymentGatewayFailureLogs""
+(""Id"", ""PaymentProviderName"", ""PaymentProviderId"", ""FailureCount"" , ""LastUpdatedOn"")
 VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdatedOn);";
 
                     object? parameter = new
@@ -266,10 +266,10 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
                     // This update matches rows by provider id, while the reset below matches by
                     // provider name. Both keys must stay in step on a row.
                     var updateSql = @"
-                        UPDATE Gateway.PaymentGatewayFailureLogs
-                        SET lastUpdatedOn = @LastUpdatedOn,
-                            failureCount  = @FailureCount
-                        WHERE paymentProviderId = @ProviderId";
+                        UPDATE ""Gateway"".""PaymentGatewayFailureLogs""
+                        SET ""LastUpdatedOn"" = @LastUpdatedOn,
+                            ""FailureCount""  = @FailureCount
+                        WHERE ""PaymentProviderId"" = @ProviderId";
 
                     object? parameter = new
                     {
@@ -303,10 +303,10 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
             try
             {
                 var updateSql = @"
-                        UPDATE Gateway.PaymentGatewayFailureLogs
-                        SET lastUpdatedOn = @LastUpdatedOn,
-                            failureCount  = @FailureCount
-                        WHERE paymentProviderName  = @PaymentProviderName ";
+                        UPDATE ""Gateway"".""PaymentGatewayFailureLogs""
+                        SET ""LastUpdatedOn"" = @LastUpdatedOn,
+                            ""FailureCount""  = @FailureCount
+                        WHERE ""PaymentProviderName""  = @PaymentProviderName ";
 
                 object? parameter = new
                 {

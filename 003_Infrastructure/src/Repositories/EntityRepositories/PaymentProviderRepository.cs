@@ -2,7 +2,7 @@ using Domain.Entities.PaymentProviderRevenueMappings;
 using Domain.Entities.PaymentProviderSettings;
 using Infrastructure.Contexts;
 using Infrastructure.Repositories.GenericRepository;
-using Microsoft.Data.SqlClient;
+using Npgsql;
 using Microsoft.EntityFrameworkCore;
 
 namespace Infrastructure.Repositories.EntityRepositories
@@ -78,24 +78,24 @@ namespace Infrastructure.Repositories.EntityRepositories
 
             // The revenue code is passed as a SQL parameter rather than concatenated into the
             // query text, so its contents never change the SQL.
-            var p = new SqlParameter("@revenueCode", revenueCode);
+            var p = new NpgsqlParameter("@revenueCode", revenueCode);
      
             var query = @"
             SELECT 
-                b.Name, 
-                b.BankCode, 
-                b.BankName, 
-                b.BaseAddress, 
-                b.BaseAddressMethod, 
-                b.BranchCode, 
-                b.BranchName, 
-                a.MerchantId, 
-                a.PaymentProviderId, 
-                a.RevenueCode, 
-                b.IsActive 
-            FROM [Gateway].[PaymentProviderRevenueMapping] a 
-            INNER JOIN [Settings].[PaymentProvider] b ON a.PaymentProviderId = b.Id 
-            WHERE a.IsActive = 1 AND a.RevenueCode = @revenueCode AND b.IsActive = 1";
+                b.""Name"", 
+                b.""BankCode"", 
+                b.""BankName"", 
+                b.""BaseAddress"", 
+                b.""BaseAddressMethod"", 
+                b.""BranchCode"", 
+                b.""BranchName"", 
+                a.""MerchantId"", 
+                a.""PaymentProviderId"", 
+                a.""RevenueCode"", 
+                b.""IsActive"" 
+            FROM ""Gateway"".""PaymentProviderRevenueMapping"" a 
+            INNER JOIN ""Settings"".""PaymentProvider"" b ON a.""PaymentProviderId"" = b.""Id"" 
+            WHERE a.""IsActive"" = true AND a.""RevenueCode"" = @revenueCode AND b.""IsActive"" = true";
             
             return await DbContext.Database.SqlQueryRaw<PaymentProviderRevenueMappingDto>(query, p).FirstOrDefaultAsync(cancellationToken);
         }

@@ -10,13 +10,10 @@
  * AppSettings section, which the constructor reads once.
  */
 using Application.Dapper;
-using Application.DTOs;
-using Application.Handlers.PaymentTransaction.TransactionValidation;
+using Application.Helpers;
 using Dapper;
 using Domain.Abstractions;
-using Domain.Constants;
 using Domain.Entities.MerchantSettings;
-using Domain.Entities.ModelLookups;
 using Domain.Entities.PaymentTransactionsLog;
 using Domain.Primitives;
 using Infrastructure.Contexts;
@@ -128,11 +125,11 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
     /// local clock's current year sent as a string, then reads the output and return parameters
     /// once the call completes.
     /// </summary>
-    public async Task<(string TransactionReferenceNumber, int ErrId, int ReturnValue)> GeUniqueTransactionRefNumberAsync(CancellationToken cancellationToken = default)
+    public async Task<(string, int, int)> GeUniqueTransactionRefNumberAsync(CancellationToken cancellationToken = default)
     {
         DynamicParameters parameters = new DynamicParameters();
         parameters.Add("@MerchantCode", _appSettings.MerchantCode, DbType.String);
-        parameters.Add("@Year", DateTime.Now.Year, DbType.String);
+        parameters.Add("@Year", DateTime.Now.Year.ToString(), DbType.String);
         parameters.Add("@ErrMsg", null, DbType.String, ParameterDirection.Output, 1000);
         parameters.Add("@ErrId", null, DbType.Int32, ParameterDirection.Output, null);
         parameters.Add("@return_value", dbType: DbType.Int32, direction: ParameterDirection.ReturnValue);
@@ -145,7 +142,7 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
         // item is taken from @ErrMsg.
         var result = parameters.Get<string>("@ErrMsg");
         var errorId = parameters.Get<int>("@ErrId");
-        var returnValue = parameters.Get<int>("@return_value");
+        var returnValue = parameters.Get<int?>("@return_value") ?? 0;
 
         return (result, errorId, returnValue);
     }
@@ -157,7 +154,7 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
 
         // Dapper maps the selected columns to TransactionLog properties by name; a column left out
         // of this list stays at its default on the returned object.
-        const string query = "SELECT\r\n    TransactionReferenceNumber, Surname, OtherNames, PaymentReferenceNumber, ReceiptNumber, AssessmentNumber, AssessedAmount,Address, AmountPaid, DateCreated, Email, PaymentGateWay, PaymentGateWayJsonResponse, TransactionSuccessful, AgencyName, AgencyCode, RevenueName, RevenueCode, PaymentPeriod, Address, PhoneNumber, CountryName, StateName, City, Area, LGA, PayerUtin, TransactionStatusMessage, TransactionStatusCode, ReemsUploadStatus, HasAssessRepoUpdated\r\nFROM [Payments].[TransactionLogs]\r\nWHERE TransactionReferenceNumber = @TransactionRefNo";
+        const string query = "SELECT\r\n    \"TransactionReferenceNumber\", \"Surname\", \"OtherNames\", \"PaymentReferenceNumber\", \"ReceiptNumber\", \"AssessmentNumber\", \"AssessedAmount\", \"Address\", \"AmountPaid\", \"DateCreated\", \"Email\", \"PaymentGateWay\", \"PaymentGateWayJsonResponse\", \"TransactionSuccessful\", \"AgencyName\", \"AgencyCode\", \"RevenueName\", \"RevenueCode\", \"PaymentPeriod\", \"Address\", \"PhoneNumber\", \"CountryName\", \"StateName\", \"City\", \"Area\", \"LGA\", \"PayerUtin\", \"TransactionStatusMessage\", \"TransactionStatusCode\", \"ReemsUploadStatus\", \"HasAssessRepoUpdated\"\r\nFROM \"Payments\".\"TransactionLogs\"\r\nWHERE \"TransactionReferenceNumber\" = @TransactionRefNo";
 
         // Returns null when no row has the reference.
         return await connection.QueryFirstOrDefaultAsync<TransactionLog>(query, new { TransactionRefNo = transRefNo });
@@ -285,17 +282,17 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
         using var connection = _iDapperFactory.CreateConnection();
 
         const string sql = @"
-                        UPDATE [Payments].[TransactionLogs]
+                        UPDATE ""Payments"".""TransactionLogs""
                         SET
-                            ReceiptNumber = @ReceiptNumber,
-                            PaymentReferenceNumber = @PaymentReferenceNumber,
-                            TransactionStatusMessage = @TransactionStatusMessage,
-                            TransactionStatusCode = @TransactionStatusCode,
-                            PaymentGateWayJsonResponse = @PaymentGateWayJsonResponse,
-                            TransactionSuccessful = @TransactionSuccessful,
-                            ReemsUploadStatus = @ReemsUploadStatus,
-                            HasAssessRepoUpdated = @HasAssessRepoUpdated
-                        WHERE TransactionReferenceNumber = @TransactionReferenceNumber
+                            ""ReceiptNumber"" = @ReceiptNumber,
+                            ""PaymentReferenceNumber"" = @PaymentReferenceNumber,
+                            ""TransactionStatusMessage"" = @TransactionStatusMessage,
+                            ""TransactionStatusCode"" = @TransactionStatusCode,
+                            ""PaymentGateWayJsonResponse"" = @PaymentGateWayJsonResponse,
+                            ""TransactionSuccessful"" = @TransactionSuccessful,
+                            ""ReemsUploadStatus"" = @ReemsUploadStatus,
+                            ""HasAssessRepoUpdated"" = @HasAssessRepoUpdated
+                        WHERE ""TransactionReferenceNumber"" = @TransactionReferenceNumber
                         ";
 
         return await connection.ExecuteAsync(sql, new
@@ -323,17 +320,18 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
     {
         using var connection = _iDapperFactory.CreateConnection();
 
-        const string sql = @"SELECT TOP (@Limit)
-    TransactionReferenceNumber, Surname, OtherNames, PaymentReferenceNumber,
-    ReceiptNumber, AssessmentNumber, AssessedAmount, Address, AmountPaid,
-    DateCreated, Email, PaymentGateWay, TransactionSuccessful, AgencyName,
-    AgencyCode, RevenueName, RevenueCode, PaymentPeriod, PhoneNumber,
-    CountryName, StateName, City, Area, LGA, PayerUtin, PayerType,
-    TransactionStatusMessage, TransactionStatusCode
-FROM [Payments].[TransactionLogs]
-WHERE (@Email IS NOT NULL AND Email = @Email)
-   OR (@TransactionReference IS NOT NULL AND TransactionReferenceNumber = @TransactionReference)
-ORDER BY DateCreated DESC";
+        const string sql = @"SELECT
+    ""TransactionReferenceNumber"", ""Surname"", ""OtherNames"", ""PaymentReferenceNumber"",
+    ""ReceiptNumber"", ""AssessmentNumber"", ""AssessedAmount"", ""Address"", ""AmountPaid"",
+    ""DateCreated"", ""Email"", ""PaymentGateWay"", ""TransactionSuccessful"", ""AgencyName"",
+    ""AgencyCode"", ""RevenueName"", ""RevenueCode"", ""PaymentPeriod"", ""PhoneNumber"",
+    ""CountryName"", ""StateName"", ""City"", ""Area"", ""LGA"", ""PayerUtin"", ""PayerType"",
+    ""TransactionStatusMessage"", ""TransactionStatusCode""
+FROM ""Payments"".""TransactionLogs""
+WHERE (@Email IS NOT NULL AND ""Email"" = @Email)
+   OR (@TransactionReference IS NOT NULL AND ""TransactionReferenceNumber"" = @TransactionReference)
+ORDER BY ""DateCreated"" DESC
+LIMIT @Limit";
 
         // Blank inputs become NULL, which switches off their clause in the WHERE; with both blank
         // no row matches and the list is empty.
