@@ -1,0 +1,94 @@
+using Domain.Abstractions;
+using Domain.Entities.PaymentTransactionsLog;
+using Microsoft.Extensions.DependencyInjection;
+using PaymentsOnline.Tests.Support;
+
+namespace PaymentsOnline.Tests;
+
+/// <summary>
+/// The transaction log repository on PostgreSQL, as AddInfrastructure registers it.
+/// </summary>
+public class TransactionLogRepositoryTests : IClassFixture<PaymentsDatabase>
+{
+    private readonly PaymentsDatabase _database;
+    private readonly ServiceProvider _services;
+
+    public TransactionLogRepositoryTests(PaymentsDatabase database)
+    {
+        _database = database;
+        _services = InfrastructureServices.Build(database);
+    }
+
+    private async Task<string> SaveLogAsync(string email = "payer@example.com", DateTime? created = null)
+    {
+        using var scope = _services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+        var (reference, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
+        await repository.AddAsync(TransactionLog.CreatePaymentTransactionLog(new CreateTransactionLogDto
+        {
+            TransactionLogId = Guid.NewGuid(),
+            TransactionReferenceNumber = reference,
+            Surname = "Okafor",
+            Address = "1 Marina",
+            PhoneNumber = "08030000000",
+            AgencyCode = "AG-01",
+            AgencyName = "Lands Agency",
+            CountryName = "Nigeria",
+            StateName = "Lagos",
+            Email = email,
+            RevenueCode = "REV-001",
+            RevenueName = "Land Use Charge",
+            AmountPaid = 1500m,
+            PaymentGateWay = "ElvelixPaymentSwitch",
+            DateCreated = created ?? DateTime.Now
+        }));
+        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        return reference;
+    }
+
+    [Fact]
+    public async Task Each_reference_number_is_new_and_starts_with_merchant_code_and_year()
+    {
+        var repository = _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+
+        var (first, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
+        var (second, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
+
+        Assert.StartsWith($"DEMO{DateTime.Now.Year}", first);
+        Assert.NotEqual(first, second);
+    }
+
+    [Theory]
+    [InlineData("00", "1500.00", true, "Approved")]
+    [InlineData("02", "1500.00", false, "Declined")]
+    [InlineData("00", "1,400.00", false, "Amount 1,500.00 Paid Mismatched From Payment Switch Payment")]
+    public async Task Gateway_answer_is_recorded_by_code_and_amount(string code, string amount, bool successful, string message)
+    {
+        var reference = await SaveLogAsync();
+        var repository = _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+
+        var result = await repository.ValidatePaymentProviderResponse(reference, code, code == "00" ? "Approved" : "Declined",
+            "{}", amount, "058", "PAY-REF-1");
+
+        Assert.Equal(successful, result.Value.IsSuccessful);
+        Assert.StartsWith(message, result.Value.ResponseMessage);
+        var log = await repository.GetTransactionLogByTransRefNoAsync(reference);
+        Assert.Equal(successful, log.TransactionSuccessful);
+        Assert.StartsWith(message, log.TransactionStatusMessage);
+        Assert.Equal(successful, log.ReceiptNumber?.StartsWith("RCP") ?? false);
+    }
+
+    [Fact]
+    public async Task Transactions_by_email_are_newest_first_up_to_the_limit()
+    {
+        var email = $"{Guid.NewGuid():N}@example.com";
+        var oldest = await SaveLogAsync(email, DateTime.Now.AddDays(-2));
+        var newest = await SaveLogAsync(email, DateTime.Now);
+        var middle = await SaveLogAsync(email, DateTime.Now.AddDays(-1));
+        var repository = _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+
+        var logs = await repository.GetTransactionsByEmailOrRefAsync(email, null!, limit: 2);
+
+        Assert.Equal([newest, middle], logs.Select(log => log.TransactionReferenceNumber));
+    }
+}
