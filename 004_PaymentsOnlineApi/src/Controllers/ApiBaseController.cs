@@ -2,8 +2,8 @@ using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using PaymentsOnline.Application.Helpers;
-using PaymentsOnline.Infrastructure.Helpers;
+using Application.Helpers;
+using Infrastructure.Helpers;
 
 namespace PaymentsOnline.Api.Controllers;
 

@@ -3,11 +3,11 @@ using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using PaymentsOnline.Api.Controllers.PaymentRequest;
-using PaymentsOnline.Application.UseCases.Payments.GetTransaction;
-using PaymentsOnline.Application.UseCases.Payments.PostTransaction;
-using PaymentsOnline.Application.UseCases.Payments.PrintPaymentTransactions;
-using PaymentsOnline.Application.UseCases.Payments.RetryPaymentTransactions;
-using PaymentsOnline.Application.UseCases.Payments.VerifyPaymentTransactions;
+using Application.UseCases.Payments.GetTransaction;
+using Application.UseCases.Payments.PostTransaction;
+using Application.UseCases.Payments.PrintPaymentTransactions;
+using Application.UseCases.Payments.RetryPaymentTransactions;
+using Application.UseCases.Payments.VerifyPaymentTransactions;
 using ILogger = Serilog.ILogger;
 
 namespace PaymentsOnline.Api.Controllers;

@@ -3,7 +3,7 @@ using FluentValidation;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using PaymentsOnline.Application.UseCases.Payments.Webhook;
+using Application.UseCases.Payments.Webhook;
 
 namespace PaymentsOnline.Api.Controllers;
 

@@ -17,7 +17,7 @@ namespace PaymentsOnline.Api.Extensions
                 var descriptions = app.DescribeApiVersions();
                 foreach (var description in descriptions)
                 {
-                    var url = $"openapi/{description.GroupName}.json";
+                    var url = $"/openapi/{description.GroupName}.json";
                     var name = $"Payments Online Service {description.GroupName.ToUpperInvariant()}";
                     options.SwaggerEndpoint(url, name);
                 }
