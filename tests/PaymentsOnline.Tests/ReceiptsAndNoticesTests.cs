@@ -1,0 +1,143 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using Hangfire;
+using Microsoft.Extensions.DependencyInjection;
+using MimeKit;
+using PaymentsOnline.Tests.Support;
+
+namespace PaymentsOnline.Tests;
+
+/// <summary>
+/// Verification, receipts, mail and the background notices, through the API with its stand-ins.
+/// </summary>
+[Collection("Api")]
+public class ReceiptsAndNoticesTests(PaymentsApi api)
+{
+    private readonly HttpClient _client = api.Client;
+
+    private async Task<string> PaidPaymentAsync(string? assessmentNo = null)
+    {
+        var reference = await api.PostPaymentAsync(assessmentNo: assessmentNo);
+        await api.PayAsync(reference);
+        return reference;
+    }
+
+    private async Task<JsonObject> VerifyAsync(string reference, string? email = null)
+    {
+        var response = await _client.GetAsync($"/api/v1/payment/verifyPaymentTransaction?transactionId={reference}&thirdPartyEmail={email}");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return (await response.Content.ReadFromJsonAsync<JsonObject>())!["value"]!.AsObject();
+    }
+
+    private Task<bool> FlagAsync(string reference, string column) => api.Database.ScalarAsync<bool>(
+        $"SELECT \"{column}\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference));
+
+    /// <summary>
+    /// Waits for a background job to set the log's flag.
+    /// </summary>
+    private async Task<bool> EventuallyAsync(string reference, string column)
+    {
+        for (var attempt = 0; attempt < 60 && !await FlagAsync(reference, column); attempt++)
+        {
+            await Task.Delay(500);
+        }
+        return await FlagAsync(reference, column);
+    }
+
+    private static void AssertPdf(byte[] content) => Assert.Equal("%PDF", Encoding.ASCII.GetString(content, 0, 4));
+
+    [Fact]
+    public async Task Verify_records_the_payment_mails_the_receipt_and_the_queued_notice_marks_it_uploaded()
+    {
+        var reference = await PaidPaymentAsync();
+        var email = $"{Guid.NewGuid():N}@example.com";
+
+        var value = await VerifyAsync(reference, email);
+
+        Assert.True(value["status"]!.GetValue<bool>());
+        Assert.Equal($"Transaction Successful. Receipt sent to your email address {email}.", value["statusMessage"]!.ToString());
+        Assert.Equal(value["receiptNo"]!.ToString(), await api.Database.ScalarAsync<string>(
+            "SELECT \"ReceiptNumber\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference)));
+        var mail = Directory.GetFiles(api.MailFolder, "*.eml").Select(file => MimeMessage.Load(file))
+            .Single(message => message.To.Mailboxes.Any(mailbox => mailbox.Address == email));
+        Assert.Contains("Okafor Ada", mail.HtmlBody);
+        var attachment = (MimePart)mail.Attachments.Single();
+        using var pdf = new MemoryStream();
+        attachment.Content.DecodeTo(pdf);
+        AssertPdf(pdf.ToArray());
+        Assert.True(await EventuallyAsync(reference, "ReemsUploadStatus"));
+    }
+
+    [Fact]
+    public async Task Verify_by_encoded_id_answers_the_receipt_pdf()
+    {
+        var reference = await PaidPaymentAsync();
+        var encoded = Microsoft.AspNetCore.WebUtilities.WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(reference));
+
+        var response = await _client.GetAsync($"/api/v1/payment/verifyPaymentTransaction?T0dTUY4zM={encoded}");
+
+        Assert.Equal("application/pdf", response.Content.Headers.ContentType!.MediaType);
+        AssertPdf(await response.Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
+    public async Task Verify_answers_a_verified_log_from_the_log_a_bad_email_without_mail_and_an_unknown_id_404()
+    {
+        var reference = await PaidPaymentAsync();
+        var first = await VerifyAsync(reference, "not-an-email");
+
+        var again = await VerifyAsync(reference, "not-an-email");
+        var unknown = await _client.GetAsync("/api/v1/payment/verifyPaymentTransaction?transactionId=UNKNOWN-REF");
+
+        Assert.True(first["status"]!.GetValue<bool>());
+        Assert.Equal("Transaction successful, Unable to send receipt. Reason: Invalid or no email address not-an-email detected.",
+            first["statusMessage"]!.ToString());
+        Assert.Equal(first["receiptNo"]!.ToString(), again["receiptNo"]!.ToString());
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Print_by_reference_or_assessment_number_saves_the_receipt_and_serves_it()
+    {
+        var assessmentNo = $"ASM-{Guid.NewGuid():N}";
+        var reference = await PaidPaymentAsync(assessmentNo);
+        await VerifyAsync(reference, "not-an-email");
+
+        foreach (var transactionId in new[] { reference, assessmentNo })
+        {
+            var value = (await _client.GetFromJsonAsync<JsonObject>($"/api/v1/payment/printPaymentTransaction?transactionId={transactionId}"))!["value"]!;
+            var receiptUrl = new Uri(value["receiptUrl"]!.ToString());
+
+            Assert.Equal($"/receipts/{reference.ToLower()}.pdf", receiptUrl.AbsolutePath);
+            Assert.True(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "PdfReceiptGeneratedFiles", $"{reference.ToLower()}.pdf")));
+            AssertPdf(await _client.GetByteArrayAsync(receiptUrl.AbsolutePath));
+        }
+    }
+
+    [Fact]
+    public async Task Recurring_jobs_send_the_batch_notices_and_clear_the_receipt_folder()
+    {
+        var jobs = api.Factory.Services.GetRequiredService<IRecurringJobManager>();
+        var assessmentNo = $"ASM-{Guid.NewGuid():N}";
+        var reference = await PaidPaymentAsync(assessmentNo);
+        await VerifyAsync(reference, "not-an-email");
+        Assert.True(await EventuallyAsync(reference, "ReemsUploadStatus"));
+        await api.Database.ScalarAsync<object>("UPDATE \"Payments\".\"TransactionLogs\" SET \"ReemsUploadStatus\" = false WHERE \"TransactionReferenceNumber\" = @reference",
+            ("reference", reference));
+        var receipt = Path.Combine(Directory.GetCurrentDirectory(), "PdfReceiptGeneratedFiles", $"{Guid.NewGuid():N}.pdf");
+        await File.WriteAllTextAsync(receipt, "%PDF");
+
+        jobs.Trigger("notify-collection-service");
+        Assert.True(await EventuallyAsync(reference, "ReemsUploadStatus"));
+        jobs.Trigger("notify-assessment-repository");
+        Assert.True(await EventuallyAsync(reference, "HasAssessRepoUpdated"));
+        jobs.Trigger("clean-up-pdf-receipts");
+        for (var attempt = 0; attempt < 60 && File.Exists(receipt); attempt++)
+        {
+            await Task.Delay(500);
+        }
+        Assert.False(File.Exists(receipt));
+    }
+}
