@@ -3,7 +3,6 @@ using Domain.Abstractions;
 using Domain.Entities.MerchantSettings;
 using Domain.Entities.PaymentProviderSettings;
 using Domain.Entities.PaymentProviderTransactionLogs;
-using Domain.Entities.PaymentTransactionsLog;
 using Infrastructure.ExternalServiceCommunication;
 using Microsoft.Extensions.DependencyInjection;
 using PaymentsOnline.Tests.Support;
@@ -47,16 +46,7 @@ public class PaymentProviderRouteServiceTests : IClassFixture<PaymentsDatabase>,
     public async Task Next_gateway_follows_the_newest_logged_index_and_wraps()
     {
         using var scope = _services.CreateScope();
-        var repository = scope.ServiceProvider.GetRequiredService<ITransactionLogRepository>();
-        var (reference, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
-        await repository.AddAsync(TransactionLog.CreatePaymentTransactionLog(new CreateTransactionLogDto
-        {
-            TransactionLogId = Guid.NewGuid(), TransactionReferenceNumber = reference, Surname = "Okafor",
-            Address = "1 Marina", PhoneNumber = "0803", AgencyCode = "AG-01", AgencyName = "Lands Agency",
-            CountryName = "Nigeria", StateName = "Lagos", Email = "payer@example.com", RevenueCode = "REV-001",
-            RevenueName = "Land Use Charge", AmountPaid = 1500m, PaymentGateWay = "ElvelixPaymentSwitch", DateCreated = DateTime.Now
-        }));
-        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        var reference = await _services.SaveLogAsync();
         var routeService = RouteService(scope);
         var gateways = new List<string?>();
 

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
+using Application.Helpers;
 using PaymentsOnline.Tests.Support;
 
 namespace PaymentsOnline.Tests;
@@ -68,7 +69,7 @@ public class PaymentsApiTests(PaymentsApi api)
     {
         var earlier = await api.PostPaymentAsync();
         var query = encoded
-            ? $"T0dTUY4zM={Microsoft.AspNetCore.WebUtilities.WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(earlier))}"
+            ? $"T0dTUY4zM={EncoderAndDecoderKey.EncoderAndDecoder(earlier, "Encode")}"
             : $"transactionId={earlier}";
 
         var value = await ValueAsync(await _client.GetAsync($"/api/v1/payment/retryPaymentTransaction?{query}"));

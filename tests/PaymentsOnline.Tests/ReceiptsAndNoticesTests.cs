@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
+using Application.Helpers;
 using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
@@ -35,16 +36,18 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
         $"SELECT \"{column}\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference));
 
     /// <summary>
-    /// Waits for a background job to set the log's flag.
+    /// Waits up to 30 s for a background job to make the condition true.
     /// </summary>
-    private async Task<bool> EventuallyAsync(string reference, string column)
+    private static async Task<bool> EventuallyAsync(Func<Task<bool>> condition)
     {
-        for (var attempt = 0; attempt < 60 && !await FlagAsync(reference, column); attempt++)
+        for (var attempt = 0; attempt < 60 && !await condition(); attempt++)
         {
             await Task.Delay(500);
         }
-        return await FlagAsync(reference, column);
+        return await condition();
     }
+
+    private Task<bool> EventuallyAsync(string reference, string column) => EventuallyAsync(() => FlagAsync(reference, column));
 
     private static void AssertPdf(byte[] content) => Assert.Equal("%PDF", Encoding.ASCII.GetString(content, 0, 4));
 
@@ -74,7 +77,7 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
     public async Task Verify_by_encoded_id_answers_the_receipt_pdf()
     {
         var reference = await PaidPaymentAsync();
-        var encoded = Microsoft.AspNetCore.WebUtilities.WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(reference));
+        var encoded = EncoderAndDecoderKey.EncoderAndDecoder(reference, "Encode");
 
         var response = await _client.GetAsync($"/api/v1/payment/verifyPaymentTransaction?T0dTUY4zM={encoded}");
 
@@ -134,10 +137,6 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
         jobs.Trigger("notify-assessment-repository");
         Assert.True(await EventuallyAsync(reference, "HasAssessRepoUpdated"));
         jobs.Trigger("clean-up-pdf-receipts");
-        for (var attempt = 0; attempt < 60 && File.Exists(receipt); attempt++)
-        {
-            await Task.Delay(500);
-        }
-        Assert.False(File.Exists(receipt));
+        Assert.True(await EventuallyAsync(() => Task.FromResult(!File.Exists(receipt))));
     }
 }

@@ -1,4 +1,3 @@
-using Domain.Abstractions;
 using Domain.Entities.PaymentTransactionsLog;
 using Microsoft.Extensions.DependencyInjection;
 using PaymentsOnline.Tests.Support;
@@ -19,33 +18,6 @@ public class TransactionLogRepositoryTests : IClassFixture<PaymentsDatabase>
         _services = InfrastructureServices.Build(database);
     }
 
-    private async Task<string> SaveLogAsync(string email = "payer@example.com", DateTime? created = null)
-    {
-        using var scope = _services.CreateScope();
-        var repository = scope.ServiceProvider.GetRequiredService<ITransactionLogRepository>();
-        var (reference, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
-        await repository.AddAsync(TransactionLog.CreatePaymentTransactionLog(new CreateTransactionLogDto
-        {
-            TransactionLogId = Guid.NewGuid(),
-            TransactionReferenceNumber = reference,
-            Surname = "Okafor",
-            Address = "1 Marina",
-            PhoneNumber = "08030000000",
-            AgencyCode = "AG-01",
-            AgencyName = "Lands Agency",
-            CountryName = "Nigeria",
-            StateName = "Lagos",
-            Email = email,
-            RevenueCode = "REV-001",
-            RevenueName = "Land Use Charge",
-            AmountPaid = 1500m,
-            PaymentGateWay = "ElvelixPaymentSwitch",
-            DateCreated = created ?? DateTime.Now
-        }));
-        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
-        return reference;
-    }
-
     [Fact]
     public async Task Each_reference_number_is_new_and_starts_with_merchant_code_and_year()
     {
@@ -64,7 +36,7 @@ public class TransactionLogRepositoryTests : IClassFixture<PaymentsDatabase>
     [InlineData("00", "1,400.00", false, "Amount 1,500.00 Paid Mismatched From Payment Switch Payment")]
     public async Task Gateway_answer_is_recorded_by_code_and_amount(string code, string amount, bool successful, string message)
     {
-        var reference = await SaveLogAsync();
+        var reference = await _services.SaveLogAsync();
         var repository = _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
 
         var result = await repository.ValidatePaymentProviderResponse(reference, code, code == "00" ? "Approved" : "Declined",
@@ -82,9 +54,9 @@ public class TransactionLogRepositoryTests : IClassFixture<PaymentsDatabase>
     public async Task Transactions_by_email_are_newest_first_up_to_the_limit()
     {
         var email = $"{Guid.NewGuid():N}@example.com";
-        var oldest = await SaveLogAsync(email, DateTime.Now.AddDays(-2));
-        var newest = await SaveLogAsync(email, DateTime.Now);
-        var middle = await SaveLogAsync(email, DateTime.Now.AddDays(-1));
+        var oldest = await _services.SaveLogAsync(email, DateTime.Now.AddDays(-2));
+        var newest = await _services.SaveLogAsync(email, DateTime.Now);
+        var middle = await _services.SaveLogAsync(email, DateTime.Now.AddDays(-1));
         var repository = _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
 
         var logs = await repository.GetTransactionsByEmailOrRefAsync(email, null!, limit: 2);

@@ -1,4 +1,6 @@
 using Application;
+using Domain.Abstractions;
+using Domain.Entities.PaymentTransactionsLog;
 using Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -35,5 +37,35 @@ public static class InfrastructureServices
         services.AddApplication();
         services.AddInfrastructure(configuration);
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// Saves a pending 1,500.00 log under a new reference from the procedure, and answers the reference.
+    /// </summary>
+    public static async Task<string> SaveLogAsync(this IServiceProvider services, string email = "payer@example.com", DateTime? created = null)
+    {
+        using var scope = services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+        var (reference, _, _) = await repository.GeUniqueTransactionRefNumberAsync();
+        await repository.AddAsync(TransactionLog.CreatePaymentTransactionLog(new CreateTransactionLogDto
+        {
+            TransactionLogId = Guid.NewGuid(),
+            TransactionReferenceNumber = reference,
+            Surname = "Okafor",
+            Address = "1 Marina",
+            PhoneNumber = "08030000000",
+            AgencyCode = "AG-01",
+            AgencyName = "Lands Agency",
+            CountryName = "Nigeria",
+            StateName = "Lagos",
+            Email = email,
+            RevenueCode = "REV-001",
+            RevenueName = "Land Use Charge",
+            AmountPaid = 1500m,
+            PaymentGateWay = "ElvelixPaymentSwitch",
+            DateCreated = created ?? DateTime.Now
+        }));
+        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        return reference;
     }
 }
