@@ -16,7 +16,7 @@ public static class Program
 
 public static class OutsideServicesHost
 {
-    private sealed record GatewayPayment(string TransactionId, decimal Amount, string Currency)
+    private sealed record GatewayPayment(string TransactionId, decimal Amount, string Currency, string? CallBackUrl)
     {
         public string? PaymentReference { get; set; }
         public DateTime? PaidOn { get; set; }
@@ -29,7 +29,8 @@ public static class OutsideServicesHost
         var app = builder.Build();
         var payments = new ConcurrentDictionary<string, GatewayPayment>();
 
-        // Payment gateway: a payment is recorded, paid by visiting its URL, then verified.
+        // Payment gateway: a payment is recorded, paid by visiting its URL (which returns the payer to
+        // the payment's callback URL where one was sent), then verified.
         app.MapPost("/api/Payments/Initialize", async (HttpRequest request) =>
         {
             var body = await request.ReadFromJsonAsync<JsonObject>();
@@ -39,7 +40,7 @@ public static class OutsideServicesHost
                 return Results.Json(GatewayAnswer("02", "A transaction id and a positive amount are required.", new JsonObject()));
             }
 
-            payments[transactionId] = new GatewayPayment(transactionId, amount, Text(body, "Currency") ?? "NGN");
+            payments[transactionId] = new GatewayPayment(transactionId, amount, Text(body, "Currency") ?? "NGN", Text(body, "CallBackUrl"));
             var paymentUrl = $"{request.Scheme}://{request.Host}/pay/{Uri.EscapeDataString(transactionId)}";
             return Results.Json(GatewayAnswer("00", "Payment initialized.",
                 new JsonObject { ["PaymentUrl"] = paymentUrl, ["AccessCode"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)) }));
@@ -54,6 +55,11 @@ public static class OutsideServicesHost
 
             payment.PaymentReference ??= $"ELX{RandomNumberGenerator.GetInt32(100_000_000, 999_999_999)}";
             payment.PaidOn ??= DateTime.Now;
+            if (!string.IsNullOrWhiteSpace(payment.CallBackUrl))
+            {
+                return Results.Redirect(payment.CallBackUrl);
+            }
+
             return Results.Text($"Paid {payment.Currency} {payment.Amount:N2} for {transactionId}. Payment reference: {payment.PaymentReference}");
         });
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
-using Application.Helpers;
 using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
@@ -31,6 +30,9 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JsonObject>())!["value"]!.AsObject();
     }
+
+    private Task<string> ReceiptNumberAsync(string reference) => api.Database.ScalarAsync<string>(
+        "SELECT \"ReceiptNumber\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference));
 
     private Task<bool> FlagAsync(string reference, string column) => api.Database.ScalarAsync<bool>(
         $"SELECT \"{column}\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference));
@@ -61,8 +63,7 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
 
         Assert.True(value["status"]!.GetValue<bool>());
         Assert.Equal($"Transaction Successful. Receipt sent to your email address {email}.", value["statusMessage"]!.ToString());
-        Assert.Equal(value["receiptNo"]!.ToString(), await api.Database.ScalarAsync<string>(
-            "SELECT \"ReceiptNumber\" FROM \"Payments\".\"TransactionLogs\" WHERE \"TransactionReferenceNumber\" = @reference", ("reference", reference)));
+        Assert.Equal(value["receiptNo"]!.ToString(), await ReceiptNumberAsync(reference));
         var mail = Directory.GetFiles(api.MailFolder, "*.eml").Select(file => MimeMessage.Load(file))
             .Single(message => message.To.Mailboxes.Any(mailbox => mailbox.Address == email));
         Assert.Contains("Okafor Ada", mail.HtmlBody);
@@ -74,15 +75,15 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
     }
 
     [Fact]
-    public async Task Verify_by_encoded_id_answers_the_receipt_pdf()
+    public async Task Payers_return_from_the_gateway_verifies_by_encoded_id_and_answers_the_receipt_pdf()
     {
-        var reference = await PaidPaymentAsync();
-        var encoded = EncoderAndDecoderKey.EncoderAndDecoder(reference, "Encode");
+        var reference = await api.PostPaymentAsync();
 
-        var response = await _client.GetAsync($"/api/v1/payment/verifyPaymentTransaction?T0dTUY4zM={encoded}");
+        var response = await _client.GetAsync(await api.PayAsync(reference));
 
         Assert.Equal("application/pdf", response.Content.Headers.ContentType!.MediaType);
         AssertPdf(await response.Content.ReadAsByteArrayAsync());
+        Assert.False(string.IsNullOrEmpty(await ReceiptNumberAsync(reference)));
     }
 
     [Fact]

@@ -50,9 +50,8 @@ public class ElvelixPaymentService : IElvelixPaymentService
             // request.TransactionId whenever that value ends in spaces.
             var EncryptedTransactionId = AppWebExtension.Base64UrlEncode(request.TransactionId.TrimEnd());
 
-            // The encoded id travels as a query value that the callback reads back. Renaming the
-            // parameter breaks every callback link already issued.
-            var callBackUrl = _appSettings.ElvelixCallBackUrl + "?&T0dTUz4zN=" + EncryptedTransactionId;
+            // The encoded id travels as the T0dTUY4zM query value that verify reads back.
+            var callBackUrl = _appSettings.ElvelixCallBackUrl + "?&T0dTUY4zM=" + EncryptedTransactionId;
 
             // This sets the header on the shared HttpClient, so every later request on this client
             // carries it. The leading space added above is removed again by Trim, so only the key

@@ -20,7 +20,7 @@ public sealed class PaymentsApi : IAsyncLifetime
     public string MailFolder { get; } = Path.Combine(Path.GetTempPath(), $"payments-mail-{Guid.NewGuid():N}");
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
-    public HttpClient StandIns { get; } = new();
+    public HttpClient StandIns { get; } = new(new HttpClientHandler { AllowAutoRedirect = false });
 
     public async Task InitializeAsync()
     {
@@ -36,6 +36,7 @@ public sealed class PaymentsApi : IAsyncLifetime
         {
             host.UseSetting("ConnectionStrings:Database", Database.ConnectionString);
             host.UseSetting("AppSettings:ServiceBaseUrl", "http://localhost");
+            host.UseSetting("AppSettings:ElvelixCallBackUrl", "http://localhost/api/v1/payment/verifyPaymentTransaction");
             foreach (var service in new[] { "ElvelixBaseUrl", "PaymentCollectionServiceBaseUrl", "AssesmentRepositoryServiceBaseUrl", "BarcodeServiceBaseUrl" })
             {
                 host.UseSetting($"AppSettings:{service}", standInUrl);
@@ -70,10 +71,15 @@ public sealed class PaymentsApi : IAsyncLifetime
     };
 
     /// <summary>
-    /// Pays a started payment the way a payer does: by visiting the gateway's payment URL.
+    /// Pays a started payment the way a payer does: by visiting the gateway's payment URL. Answers
+    /// the callback URL the gateway redirects the payer to.
     /// </summary>
-    public async Task PayAsync(string transactionReference) =>
-        (await StandIns.GetAsync($"pay/{transactionReference}")).EnsureSuccessStatusCode();
+    public async Task<Uri> PayAsync(string transactionReference)
+    {
+        var response = await StandIns.GetAsync($"pay/{transactionReference}");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return response.Headers.Location!;
+    }
 
     private static int FreePort()
     {
