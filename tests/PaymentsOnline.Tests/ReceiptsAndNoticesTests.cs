@@ -103,6 +103,26 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
     }
 
     [Fact]
+    public async Task Verify_of_a_payment_the_gateway_answer_does_not_show_paid_keeps_that_answer_and_mails_nothing()
+    {
+        var pending = await api.PostPaymentAsync();
+        var mismatched = await PaidPaymentAsync();
+        await api.Database.ScalarAsync<object>("UPDATE \"Payments\".\"TransactionLogs\" SET \"AmountPaid\" = 1400 WHERE \"TransactionReferenceNumber\" = @reference",
+            ("reference", mismatched));
+        var email = $"{Guid.NewGuid():N}@example.com";
+
+        var pendingValue = await VerifyAsync(pending, "not-an-email");
+        var mismatchedValue = await VerifyAsync(mismatched, email);
+
+        Assert.False(pendingValue["status"]!.GetValue<bool>());
+        Assert.Equal("Transaction pending", pendingValue["statusMessage"]!.ToString());
+        Assert.False(mismatchedValue["status"]!.GetValue<bool>());
+        Assert.StartsWith("Amount 1,400.00 Paid Mismatched", mismatchedValue["statusMessage"]!.ToString());
+        Assert.DoesNotContain(Directory.GetFiles(api.MailFolder, "*.eml"),
+            file => MimeMessage.Load(file).To.Mailboxes.Any(mailbox => mailbox.Address == email));
+    }
+
+    [Fact]
     public async Task Print_by_reference_or_assessment_number_saves_the_receipt_and_serves_it()
     {
         var assessmentNo = $"ASM-{Guid.NewGuid():N}";
@@ -118,6 +138,34 @@ public class ReceiptsAndNoticesTests(PaymentsApi api)
             Assert.True(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "PdfReceiptGeneratedFiles", $"{reference.ToLower()}.pdf")));
             AssertPdf(await _client.GetByteArrayAsync(receiptUrl.AbsolutePath));
         }
+    }
+
+    [Fact]
+    public async Task Print_of_a_never_verified_payment_asks_the_gateway_and_refuses_an_unpaid_one()
+    {
+        var unpaid = await api.PostPaymentAsync();
+        var paid = await PaidPaymentAsync();
+
+        var refused = await _client.GetAsync($"/api/v1/payment/printPaymentTransaction?transactionId={unpaid}");
+        var printed = (await _client.GetFromJsonAsync<JsonObject>($"/api/v1/payment/printPaymentTransaction?transactionId={paid}"))!["value"]!;
+
+        Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
+        Assert.Contains("Transaction pending", await refused.Content.ReadAsStringAsync());
+        Assert.StartsWith("RCP", printed["receiptNo"]!.ToString());
+        Assert.Equal(printed["receiptNo"]!.ToString(), await ReceiptNumberAsync(paid));
+    }
+
+    [Fact]
+    public async Task Print_that_fails_answers_its_reason_without_the_exception()
+    {
+        var assessmentNo = $"ASM-{Guid.NewGuid():N}";
+        var reference = await api.PostPaymentAsync(assessmentNo: assessmentNo);
+        (await _client.GetAsync($"/api/v1/payment/retryPaymentTransaction?transactionId={reference}")).EnsureSuccessStatusCode();
+
+        var response = await _client.GetAsync($"/api/v1/payment/printPaymentTransaction?transactionId={assessmentNo}");
+
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.DoesNotContain("Exception:", await response.Content.ReadAsStringAsync());
     }
 
     [Fact]

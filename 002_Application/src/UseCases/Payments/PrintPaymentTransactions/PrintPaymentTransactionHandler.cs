@@ -169,12 +169,8 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
                     requestDto.TransactionId = transLog.TransactionReferenceNumber;
                     requestDto.PaymentGateWay = transLog.PaymentGateWay;
 
-                    Result<VerifyPaymentTransactionResponse>? responseDto = !string.IsNullOrEmpty(response.PaymentReferenceNumber) ? Result.Failure<VerifyPaymentTransactionResponse>(new Domain.Primitives.Error("VerifyPaymentTransactionResponseError", $"The payment not  ")) : Result.Success(new VerifyPaymentTransactionResponse()
-                    {
-                        TransactionReferenceNumber = transactionId,
-                        AmountPaid = transLog?.AmountPaid.ToString(),
-                        PaymentReferenceNumber = transLog?.PaymentReferenceNumber
-                    });
+                    // A log the gateway has not answered for yet is verified with the gateway first.
+                    Result<VerifyPaymentTransactionResponse>? responseDto = await _iPaymentProviderRouteService.VerifyPaymentWithPaymentProviderAsync(requestDto, cancellationToken);
 
                     // IS TRANSACTION VERIFICATION SUCCESSFUL
                     if (responseDto is not null && !responseDto.IsSuccess)
@@ -195,7 +191,8 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
                             provider.BankCode,
                             transDetails.PaymentReferenceNumber, null, cancellationToken);
 
-                        if (!validateRequest.IsSuccess)
+                        // Only a payment the gateway's answer shows paid gets a receipt.
+                        if (!validateRequest.IsSuccess || validateRequest.Value.IsSuccessful != true)
                         {
                             return Result.Failure<VerifyTransactionResponse>(new Domain.Primitives.Error("PrintPayment.Verification Unsuccessful", $"Unable to process transaction successfully. Reason: {validateRequest.Value.ResponseMessage}"));
                         }
@@ -253,7 +250,7 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Request in PrintPaymentTransactionHandler: {@Request}", $"Unable to process transaction successfully. {ex}");
-                return Result.Failure<VerifyTransactionResponse>(new Domain.Primitives.Error("PrintPayment.Exception Error", $"Unable to process transaction successfully. {ex}"));
+                return Result.Failure<VerifyTransactionResponse>(new Domain.Primitives.Error("PrintPayment.Exception Error", "Unable to process transaction successfully."));
             }
 
             _logger.LogCritical("Request in PrintPaymentTransactionHandler: {@Request}", $"Unable to complete transaction process. Kindly try again or contact admin. {transactionId}");
@@ -331,9 +328,10 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             {
                 await File.WriteAllBytesAsync(outputFilePath, FileByteArray);
             }
-            catch
+            catch (Exception ex)
             {
-                return (false, "Receipt generated but failed to save file. Contact Admin.", "", Array.Empty<byte>());
+                _logger.LogError(ex, "Request in PrintPaymentTransactionHandler: {@Request}", $"Unable to save receipt {outputFilePath}");
+                return (false, "Receipt generated but failed to save file. Contact Admin.", "", FileByteArray);
             }
 
 

@@ -199,7 +199,8 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
 
                     #region Send Notification
                     //notify revenue collection server of the successfull transaction
-                    BackgroundJob.Enqueue<INotifyPaymentCollectionService>(x => x.NotifiyCollectionServiceAsync(transactionId, transLog.PaymentGateWay, cancellationToken));
+                    if (validateResult.Value.IsSuccessful == true)
+                        BackgroundJob.Enqueue<INotifyPaymentCollectionService>(x => x.NotifiyCollectionServiceAsync(transactionId, transLog.PaymentGateWay, cancellationToken));
                     #endregion
 
                     verifyTransactionResponse = new()
@@ -216,9 +217,15 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
                     verifyTransactionResponse.TransactionDateTime = $"{(string.Format("{0:dddd, d MMMM yyyy}", transLog?.DateCreated))}";
                     verifyTransactionResponse.PayerName = $"{transLog?.Surname} {transLog?.OtherNames}";
                     verifyTransactionResponse.PaymentPeriod = transLog.PaymentPeriod;
-                    verifyTransactionResponse.StatusMessage = (result.Value.ResponseCode == "00") ? "Transaction Successful." : result.Value.ResponseMessage;
-                    verifyTransactionResponse.Status = (result.Value.ResponseCode == "00") ? true : false;
+                    verifyTransactionResponse.StatusMessage = validateResult.Value.IsSuccessful == true ? "Transaction Successful." : validateResult.Value.ResponseMessage;
+                    verifyTransactionResponse.Status = validateResult.Value.IsSuccessful == true;
                     verifyTransactionResponse.TransactionStatusCode = result.Value.ResponseCode;
+
+                    // A payment the gateway's answer does not show paid gets no receipt and keeps that answer's message.
+                    if (!verifyTransactionResponse.Status)
+                    {
+                        return Result.Success(verifyTransactionResponse);
+                    }
 
                     if (emailsendTo && !string.IsNullOrWhiteSpace(result.Value.PaymentReferenceNumber))
                     {
