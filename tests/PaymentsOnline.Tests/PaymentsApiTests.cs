@@ -62,6 +62,29 @@ public class PaymentsApiTests(PaymentsApi api)
         Assert.Contains("Surname must be supplied.", await response.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task Post_and_retry_with_no_active_gateway_are_refused_with_the_reason()
+    {
+        var earlier = await api.PostPaymentAsync();
+        const string gateways = "UPDATE \"Settings\".\"PaymentProvider\" SET \"IsActive\" = @active";
+        await api.Database.ScalarAsync<object>(gateways, ("active", false));
+        try
+        {
+            var posted = await _client.PostAsJsonAsync("/api/v1/payment/postTransaction", PaymentsApi.PaymentRequest());
+            var retried = await _client.GetAsync($"/api/v1/payment/retryPaymentTransaction?transactionId={earlier}");
+
+            foreach (var response in new[] { posted, retried })
+            {
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                Assert.Contains("Payment provider(s) are yet to be configure", await response.Content.ReadAsStringAsync());
+            }
+        }
+        finally
+        {
+            await api.Database.ScalarAsync<object>(gateways, ("active", true));
+        }
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

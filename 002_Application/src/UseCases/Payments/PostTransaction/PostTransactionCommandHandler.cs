@@ -48,7 +48,7 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
         if (merchant is null)
         {
             var merchantError = new Error("PostTransactionError.InvalidMerchant",
-                    $"This merchant {  merchant?.Name} with the specified code { merchant?.Code} was not found");
+                    $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCodeAsync()} was not found");
             return Result.Failure<PostTransactionResponse>(merchantError);
         }
 
@@ -84,14 +84,14 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
         {
             var paymentProviders = await _iPaymentProviderRepository.GetPaymentProvidersAsync(cancellationToken);
 
-            if (paymentProviders is null)
+            if (paymentProviders is null || paymentProviders.Count == 0)
             {
                 var paymentProviderError = new Error("PostTransactionError.PaymentProviderNotFound", "Payment provider(s) are yet to be configure for this merchant kindly contact the admin.");
                 return Result.Failure<PostTransactionResponse>(paymentProviderError);
             }
 
             // The fallback uses the first provider in the list, so list order decides the default
-            // gateway. An empty but non-null list makes First() throw here.
+            // gateway.
             paymentGateway = paymentProviders.First().Name;
             paymentProviderId = paymentProviders.First().Id.Value;
         }
@@ -180,7 +180,7 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
                         else
                         {
                             return Result.Failure<PostTransactionResponse>(
-                                new Error("PaymentGateWay.Unsuccessful", outcome.Error.Name)
+                                new Error("PaymentGateWay.Unsuccessful", outcome?.Error.Name)
                                 );
                         }
 

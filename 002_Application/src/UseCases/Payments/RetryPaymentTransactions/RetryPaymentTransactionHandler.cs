@@ -48,12 +48,12 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         Merchant? _merchant = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
         _logger.LogInformation("MerchantCode: {MerchantCode}, {MerchantName}", _merchant?.Code, _merchant?.Name);
 
-        // The merchant comes from the tenant context, not from the request. Because it is null
-        // here, the message always shows empty name and code.
+        // The merchant comes from the tenant context, not from the request, so the message names
+        // the code the tenant provider looked for.
         if (_merchant is null)
         {
             return Result.Failure<PostTransactionResponse?>(
-                new("RetryTransactionError.InvalidMerchant", $"This merchant {_merchant?.Name} with the specified code {_merchant?.Code} was not found"));
+                new("RetryTransactionError.InvalidMerchant", $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCodeAsync()} was not found"));
         }
 
         //First we need to check if the transactionId in the encoded request object 
@@ -114,12 +114,12 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         //else use the payment provider in revenue code mapping table,
 
         List<PaymentProvider>? paymentProviders = new();
-        // With no revenue mapping, the first configured provider is the fallback. An empty but
-        // non-null list makes First() throw, and that exception is not caught below.
+        // With no revenue mapping, the first configured provider is the fallback; with none
+        // configured the retry fails here.
         if (revenueMapping is null)
         {
             paymentProviders = await _iPaymentProviderRepository.GetPaymentProvidersAsync(cancellationToken);
-            if (paymentProviders is null)
+            if (paymentProviders is null || paymentProviders.Count == 0)
             {
                 return Result.Failure<PostTransactionResponse?>(
                     new("RetryTransactionError.PaymentProviderNotFound", "Payment provider(s) are yet to be configure for this merchant kindly contact the admin."));
