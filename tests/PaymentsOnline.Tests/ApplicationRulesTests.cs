@@ -1,4 +1,5 @@
 using Application;
+using Application.Abstractions.ExternalServiceCommunication;
 using Application.Behaviours;
 using Application.UseCases.Payments.GetTransaction;
 using Application.UseCases.Payments.PostTransaction;
@@ -70,5 +71,15 @@ public class ApplicationRulesTests
     public void TransactionStatus_reads_the_gateway_outcome(bool? successful, string status)
     {
         Assert.Equal(status, new TransactionLogDto { TransactionSuccessful = successful }.TransactionStatus);
+    }
+
+    [Fact]
+    public async Task Payment_factory_hands_out_the_gateway_service_under_the_base_models()
+    {
+        var service = new PaymentFactory().GetPaymentServiceProvider("DALVEVO");
+
+        var result = await service.PostTransactionToPaymentProviderAsync(new ElvelixPaymentRequestModel { PaymentRef = "DEMO202600000001" });
+
+        Assert.IsType<ElvelixPaymentResponseModel>(result.Value);
     }
 }

@@ -13,12 +13,19 @@ namespace Application.Abstractions.ExternalServiceCommunication
         public int Status { get; set; }
     }
 
-    public class ElvelixPaymentServiceNew : IPaymentService<ElvelixPaymentRequestModel, ElvelixPaymentResponseModel>
+    public class ElvelixPaymentServiceNew : IPaymentService<ElvelixPaymentRequestModel, ElvelixPaymentResponseModel>, IPaymentService<IPaymentRequestModel, IPaymentResponseModel>
     {
         public Task<Result<ElvelixPaymentResponseModel>> PostTransactionToPaymentProviderAsync(ElvelixPaymentRequestModel request, CancellationToken cancellationToken = default)
         {
 
             return Task.FromResult(Result.Success(new ElvelixPaymentResponseModel()));
+        }
+
+        // The factory hands this service out under the base models; the request is this gateway's own model.
+        async Task<Result<IPaymentResponseModel>> IPaymentService<IPaymentRequestModel, IPaymentResponseModel>.PostTransactionToPaymentProviderAsync(IPaymentRequestModel request, CancellationToken cancellationToken)
+        {
+            var result = await PostTransactionToPaymentProviderAsync((ElvelixPaymentRequestModel)request, cancellationToken);
+            return result.IsSuccess ? Result.Success<IPaymentResponseModel>(result.Value) : Result.Failure<IPaymentResponseModel>(result.Error);
         }
     }
     public class PaymentFactory : IPaymentFactory

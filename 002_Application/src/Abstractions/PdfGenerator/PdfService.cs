@@ -70,7 +70,7 @@ namespace Application.Abstractions.PdfGenerator
                 {
                     request.OutputFileName = Guid.NewGuid().ToString("N");
                 }
-                if (string.IsNullOrWhiteSpace(request.TransactionId))
+                if (!string.IsNullOrWhiteSpace(request.TransactionId))
                 {
                     AppWebExtension.CreateCustomDirectory(fileName: request.TransactionId + ".pdf");
                 }
@@ -196,7 +196,8 @@ namespace Application.Abstractions.PdfGenerator
                 var paperSize = ParseEnumOrDefault<PaperKind>(request.PaperSize, PaperKind.A4);
                 var orientation = ParseEnumOrDefault<Orientation>(request.Orientation, Orientation.Portrait);
 
-                byte[]? fileBytesArray = await ConvertWithMiLibPdfUtility(url: request.HtmlContent, documentTitle: request.OutputFileName, outPutPath: request.OutputDirectoryName);
+                byte[]? fileBytesArray = await ConvertWithMiLibPdfUtility(url: request.HtmlContent, documentTitle: request.OutputFileName, outPutPath: request.OutputDirectoryName,
+                    orientation: orientation.ToString(), pageSize: paperSize.ToString());
 
                 if (fileBytesArray == null || fileBytesArray.Length == 0)
                 {
@@ -300,7 +301,7 @@ namespace Application.Abstractions.PdfGenerator
             }); 
         }
 
-        private async Task<byte[]> ConvertWithMiLibPdfUtility(string url, string documentTitle, string outPutPath = "") {
+        private async Task<byte[]> ConvertWithMiLibPdfUtility(string url, string documentTitle, string outPutPath = "", string orientation = "Landscape", string pageSize = "A4") {
 
             string logMessagePrefix = "Conversion:";
 
@@ -325,7 +326,7 @@ namespace Application.Abstractions.PdfGenerator
             }
 
             if (ConvertUrlToPdfWithMiLibPdfUtility(
-                url, outputFilePath, documentTitle))
+                url, outputFilePath, documentTitle, orientation, pageSize: pageSize))
             {
                 _logger.LogInformation($"{logMessagePrefix} Conversion successful");
                 byte[] fileBytesArray = await File.ReadAllBytesAsync(outputFilePath);
@@ -452,7 +453,7 @@ namespace Application.Abstractions.PdfGenerator
             return Uri.IsWellFormedUriString(url, UriKind.Absolute);
         }
 
-        public bool ConvertUrlToPdfWithMiLibPdfUtility(string content, string filename, string documentTitle, string orientation = "Landscape", string marginTop = "10")
+        public bool ConvertUrlToPdfWithMiLibPdfUtility(string content, string filename, string documentTitle, string orientation = "Landscape", string marginTop = "10", string pageSize = "A4")
         {
             try
             {
@@ -467,6 +468,11 @@ namespace Application.Abstractions.PdfGenerator
                 if (!string.IsNullOrWhiteSpace(marginTop))
                 {
                     extraParams.Add("margin-top", marginTop);
+                }
+
+                if (!string.IsNullOrWhiteSpace(pageSize))
+                {
+                    extraParams.Add("page-size", pageSize);
                 }
 
                 if (!string.IsNullOrWhiteSpace(documentTitle))
