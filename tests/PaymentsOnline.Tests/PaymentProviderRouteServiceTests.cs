@@ -3,6 +3,7 @@ using Domain.Abstractions;
 using Domain.Entities.MerchantSettings;
 using Domain.Entities.PaymentProviderSettings;
 using Domain.Entities.PaymentProviderTransactionLogs;
+using Domain.Entities.PaymentTransactionsLog;
 using Infrastructure.ExternalServiceCommunication;
 using Microsoft.Extensions.DependencyInjection;
 using PaymentsOnline.Tests.Support;
@@ -14,10 +15,12 @@ namespace PaymentsOnline.Tests;
 /// </summary>
 public class PaymentProviderRouteServiceTests : IClassFixture<PaymentsDatabase>, IAsyncLifetime
 {
+    private readonly PaymentsDatabase _database;
     private readonly ServiceProvider _services;
 
     public PaymentProviderRouteServiceTests(PaymentsDatabase database)
     {
+        _database = database;
         _services = InfrastructureServices.Build(database);
     }
 
@@ -86,5 +89,52 @@ public class PaymentProviderRouteServiceTests : IClassFixture<PaymentsDatabase>,
 
         Assert.Equal(0, await routeService.GetGatewayFailureCountAsync("InterSwitch"));
         Assert.Equal(1, await routeService.GetGatewayFailureCountAsync("ElvelixPaymentSwitch"));
+    }
+
+    [Fact]
+    public async Task Switching_away_from_a_gateway_passes_it_over_and_with_no_active_gateway_there_is_none()
+    {
+        using var scope = _services.CreateScope();
+        var reference = await _services.SaveLogAsync();
+        var routeService = RouteService(scope);
+        for (var payment = 0; payment < 2; payment++)
+        {
+            await routeService.LogPaymentAsync(new PaymentProviderTransactionLogRequest
+            {
+                TransactionRefNumber = reference, PaymentGatewayName = await routeService.GetNextGatewayAsync(), AmountPaid = 1500m
+            }, success: true);
+        }
+
+        Assert.Equal("InterSwitch", await routeService.GetNextGatewayAsync("ElvelixPaymentSwitch"));
+        Assert.Equal("ElvelixPaymentSwitch", await routeService.GetNextGatewayAsync("InterSwitch"));
+
+        const string gateways = "UPDATE \"Settings\".\"PaymentProvider\" SET \"IsActive\" = @active";
+        await _database.ScalarAsync<object>(gateways, ("active", false));
+        try
+        {
+            Assert.Null(await routeService.GetNextGatewayAsync());
+        }
+        finally
+        {
+            await _database.ScalarAsync<object>(gateways, ("active", true));
+        }
+    }
+
+    [Fact]
+    public async Task Round_robin_over_failing_gateways_gives_up_once_each_had_its_window()
+    {
+        var reference = await _services.SaveLogAsync();
+        using var scope = _services.CreateScope();
+        var routeService = RouteService(scope);
+        var payment = new CreateTransactionLogDto { TransactionReferenceNumber = reference, AmountPaid = 1500m, Surname = "Okafor", Email = "payer@example.com" };
+
+        var result = await routeService.ProcessPaymentWithRoundRobinAsync(payment, "InterSwitch", paymentProviderCount: 2, allowFailedWindowCount: 2)
+            .WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.False(result!.IsSuccess);
+        Assert.True(await routeService.GetGatewayFailureCountAsync("InterSwitch") >= 2);
+        Assert.True(await routeService.GetGatewayFailureCountAsync("ElvelixPaymentSwitch") >= 2);
+        await routeService.ResetGatewayFailureCountAsync("InterSwitch");
+        await routeService.ResetGatewayFailureCountAsync("ElvelixPaymentSwitch");
     }
 }

@@ -78,21 +78,25 @@ namespace Infrastructure.ExternalServiceCommunication
                 // gives (2 + 1) % 3 = 0, back to the first provider. With no logs the index is -1,
                 // so this gives 0.
                 var nextProviderIndex = ((lastLoggedIndex + 1) % paymentProviders.Count);
+                // The gateway being switched away from is passed over.
+                if (paymentProviders[nextProviderIndex] == excludeFailProvider)
+                {
+                    nextProviderIndex = (nextProviderIndex + 1) % paymentProviders.Count;
+                }
                 return paymentProviders?[nextProviderIndex];
             }
             return null;
         }
 
         /// <summary>
-        /// Fails only when the repository returns null. An empty list still counts as success, and
-        /// callers then take a modulo by a count of zero.
+        /// Fails when the merchant has no providers: the repository returns null or an empty list.
         /// </summary>
         private async Task<Result<List<PaymentProvider>>> GetPaymentProvidersAsync(CancellationToken cancellationToken = default)
         {
           
             var paymentProviders = await _iPaymentProviderRepository.GetPaymentProvidersAsync(cancellationToken);
 
-            if (paymentProviders == null)
+            if (paymentProviders == null || paymentProviders.Count == 0)
             {
                 return Result.Failure<List<PaymentProvider>>(
                         new("PaymentProviderError.NotFound", "Payment provider(s) are yet to be configure for this merchant. kindly contact the admin.")
@@ -513,7 +517,9 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
         /// Tries the selected gateway. On success the gateway's failure count is cleared and a
         /// successful log is written. On failure a failed attempt is logged, the failure count goes
         /// up, and the call retries recursively: with the same gateway until its count reaches
-        /// allowFailedWindowCount, then with the next gateway.
+        /// allowFailedWindowCount, then with the next gateway. paymentProviderCount is the number of
+        /// gateways left to try, this one included; when the last one reaches its window the
+        /// payment fails.
         /// </summary>
         public async Task<Result<PostTransactionResponse>?> ProcessPaymentWithRoundRobinAsync(Domain.Entities.PaymentTransactionsLog.CreateTransactionLogDto request,
           string? selectedGateway, int paymentProviderCount, int allowFailedWindowCount = 2, CancellationToken cancellationToken = default)
@@ -521,6 +527,7 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
             // Caps how many payments run through this instance at the same time, using the count
             // set up in the constructor.
             await _semaphore.WaitAsync(cancellationToken);
+            var released = false;
             try
             {
                 var paymentProviderTransactionLogRequest = new PaymentProviderTransactionLogRequest()
@@ -556,22 +563,25 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
                 await this.LogPaymentAsync(paymentProviderTransactionLogRequest, success: false);
                 var currentPaymentProviderApiFailCount = await GetGatewayFailureCountAsync(paymentProviderName: selectedGateway);
 
-                // The check is for equality, not at-least. A count already above the window, left
-                // from earlier runs, does not trigger a switch to the next gateway.
-                if (currentPaymentProviderApiFailCount == allowFailedWindowCount)
+                // A count already above the window, left from earlier runs, also switches to the
+                // next gateway.
+                if (currentPaymentProviderApiFailCount >= allowFailedWindowCount)
                 {
                     retryPaymentProviderCount = retryPaymentProviderCount + 1;
 
                     // Getting the next payment provider
                     var nextPaymentProviderName = await GetNextGatewayAsync(excludeFailProvider: selectedGateway, cancellationToken);
-                    if (nextPaymentProviderName is null)
+                    if (nextPaymentProviderName is null || retryPaymentProviderCount >= paymentProviderCount)
                     {
                         return Result.Failure<PostTransactionResponse>(
                            new("PaymentProvider.Failure", $"We are sorry. All payment provider are busy right now. Please try again later or contact support.")
                         );
                     }
 
-                    return await ProcessPaymentWithRoundRobinAsync(request, nextPaymentProviderName, paymentProviderCount, allowFailedWindowCount, cancellationToken);
+                    // The next attempt waits for the semaphore itself, so this call hands it back first.
+                    _semaphore.Release();
+                    released = true;
+                    return await ProcessPaymentWithRoundRobinAsync(request, nextPaymentProviderName, paymentProviderCount - retryPaymentProviderCount, allowFailedWindowCount, cancellationToken);
                 }
                 // retryPaymentProviderCount starts at 0 in every call and is raised only on the
                 // switch path, which returns before reaching here. So this branch is taken only
@@ -587,12 +597,17 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
                     // Each pass through the same gateway adds one failure, so with the default
                     // window of 2 and a count starting at 0, the second failure moves on to
                     // another gateway.
+                    _semaphore.Release();
+                    released = true;
                     return await ProcessPaymentWithRoundRobinAsync(request, selectedGateway, paymentProviderCount, allowFailedWindowCount, cancellationToken);
                 }
             }
             finally
             {
-                _semaphore.Release();
+                if (!released)
+                {
+                    _semaphore.Release();
+                }
             }
         }
     }

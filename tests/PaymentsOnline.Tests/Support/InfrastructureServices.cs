@@ -12,7 +12,10 @@ namespace PaymentsOnline.Tests.Support;
 /// </summary>
 public static class InfrastructureServices
 {
-    public static ServiceProvider Build(PaymentsDatabase database)
+    /// <summary>
+    /// The settings given replace the test's own.
+    /// </summary>
+    public static ServiceProvider Build(PaymentsDatabase database, Dictionary<string, string?>? settings = null)
     {
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?>
@@ -25,10 +28,13 @@ public static class InfrastructureServices
                 ["AppSettings:PaymentCollectionServiceBaseUrl"] = "http://localhost:1/",
                 ["AppSettings:AssesmentRepositoryServiceBaseUrl"] = "http://localhost:1/",
                 ["AppSettings:BarcodeServiceBaseUrl"] = "http://localhost:1/",
+                ["AppSettings:InitialSemaphoreCount"] = "1",
+                ["AppSettings:MaxSemaphoreCount"] = "1",
                 ["MailSettingsCredentials:SmtpHost"] = "localhost",
                 ["MailSettingsCredentials:SmtpPort"] = "25",
                 ["WkHtmlToPdf:ExecutablePath"] = "wkhtmltopdf"
             })
+            .AddInMemoryCollection(settings ?? [])
             .Build();
 
         var services = new ServiceCollection();
