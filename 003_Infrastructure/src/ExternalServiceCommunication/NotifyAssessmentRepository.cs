@@ -3,9 +3,9 @@
  * transaction log. The single-payment method loads the log by reference number and takes provider
  * and channel codes from the gateway's provider record, falling back to app settings. It posts a
  * ProcessAssessmentTransaction and, when a body comes back, stores its IsSuccessful flag on the
- * log. The batch method does the same for every pending log but resolves the codes once and only
+ * log. The batch method does the same for every pending log, resolving the codes per log, and only
  * logs per-item errors. Both methods return HTTP transport failures as failure results instead of
- * throwing.
+ * throwing, and read a reply whose body is not JSON as no reply.
  */
 using Application.Abstractions.ExternalServiceCommunication;
 using Domain.Dtos.AssessmentRepositoryService;
@@ -96,11 +96,10 @@ namespace Infrastructure.ExternalServiceCommunication
             try
             {
                 var jsonPayload = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
+                using HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
                 // The body is read before the status check so an error reply's StatusMessage can
-                // describe the failure; a non-JSON body makes this call throw, and only
-                // HttpRequestException is caught below.
-                var apiResponse = await response.Content.ReadFromJsonAsync<MessageClass>(cancellationToken);
+                // describe the failure; a body that is not JSON reads as null.
+                var apiResponse = await ReadMessageAsync(response, cancellationToken);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -163,22 +162,20 @@ namespace Infrastructure.ExternalServiceCommunication
 
 
                 var transLog = transLogList?.FirstOrDefault();
-                // Provider and channel codes come from the first pending log's gateway and are
-                // applied to every item in the batch; with no logs, an empty name is looked up.
-                var paymentProvider = await _iPaymentProviderRepository.GetProviderByNameAsync(transLogList?.FirstOrDefault()?.PaymentGateWay ?? "", cancellationToken);
-                var paymentProviderCode = _appSettings.PaymentProviderCode;
-                var channelCode = _appSettings.PlatformName;
-                if (transLogList is not null && paymentProvider is not null)
-                {
-                    paymentProviderCode = paymentProvider?.PaymentProviderCode;
-                    channelCode = paymentProvider.ChannelCode;
-
-                }
-
-
 
                 foreach (var request in transLogList)
                 {
+                    // Provider and channel codes come from this log's gateway.
+                    var paymentProvider = await _iPaymentProviderRepository.GetProviderByNameAsync(request.PaymentGateWay ?? "", cancellationToken);
+                    var paymentProviderCode = _appSettings.PaymentProviderCode;
+                    var channelCode = _appSettings.PlatformName;
+                    if (transLogList is not null && paymentProvider is not null)
+                    {
+                        paymentProviderCode = paymentProvider?.PaymentProviderCode;
+                        channelCode = paymentProvider.ChannelCode;
+
+                    }
+
                     // Assessment number, amount and payment reference come from the log itself,
                     // and the platform name is the configured one.
                     var payload = new ProcessAssessmentTransaction()
@@ -193,8 +190,8 @@ namespace Infrastructure.ExternalServiceCommunication
                         PlatFormName = _appSettings.PlatformName
                     };
                     var jsonPayload = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
-                    apiResponse = await response.Content.ReadFromJsonAsync<MessageClass>(cancellationToken);
+                    using HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
+                    apiResponse = await ReadMessageAsync(response, cancellationToken);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -230,6 +227,21 @@ namespace Infrastructure.ExternalServiceCommunication
                 return Result.Failure<MessageClass>(
                     new Error("PaymentAssessmentNotification.Exeception",
                    ex.InnerException?.Message ?? ex.Message));
+            }
+        }
+
+        /// <summary>
+        /// The service's reply, or null when its body is not JSON, such as an HTML error page.
+        /// </summary>
+        private static async Task<MessageClass?> ReadMessageAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+        {
+            try
+            {
+                return await response.Content.ReadFromJsonAsync<MessageClass>(cancellationToken);
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return null;
             }
         }
 
