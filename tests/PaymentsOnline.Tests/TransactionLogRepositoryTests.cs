@@ -51,6 +51,24 @@ public class TransactionLogRepositoryTests : IClassFixture<PaymentsDatabase>
     }
 
     [Fact]
+    public async Task A_reply_that_comes_again_for_a_paid_log_keeps_its_receipt_and_upload_flag()
+    {
+        var reference = await _services.SaveLogAsync();
+        ITransactionLogRepository Repository() => _services.CreateScope().ServiceProvider.GetRequiredService<ITransactionLogRepository>();
+        var first = await Repository().ValidatePaymentProviderResponse(reference, "00", "Approved", "{}", "1500.00", "058", "PAY-REF-1");
+        await _database.ScalarAsync<object>("UPDATE \"Payments\".\"TransactionLogs\" SET \"ReemsUploadStatus\" = true WHERE \"TransactionReferenceNumber\" = @reference",
+            ("reference", reference));
+
+        var again = await Repository().ValidatePaymentProviderResponse(reference, "00", "Approved", "{}", "1500.00", "058", "PAY-REF-1");
+
+        var log = await Repository().GetTransactionLogByTransRefNoAsync(reference);
+        Assert.True(again.Value.IsSuccessful);
+        Assert.Equal(first.Value.ReceiptNo, again.Value.ReceiptNo);
+        Assert.Equal(first.Value.ReceiptNo, log!.ReceiptNumber);
+        Assert.True(log.ReemsUploadStatus);
+    }
+
+    [Fact]
     public async Task Transactions_by_email_are_newest_first_up_to_the_limit()
     {
         var email = $"{Guid.NewGuid():N}@example.com";

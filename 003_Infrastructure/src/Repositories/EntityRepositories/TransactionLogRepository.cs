@@ -162,9 +162,9 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
 
     /// <summary>
     /// Decides a provider reply's outcome and records it: no log means nothing is written and the
-    /// default response is returned; a matching amount with code "00" means success with a new
-    /// receipt; a matching amount with any other code means failure; a differing amount means a
-    /// mismatch failure whatever the code.
+    /// default response is returned; a log already paid is answered as it stands; a matching
+    /// amount with code "00" means success with a new receipt; a matching amount with any other
+    /// code means failure; a differing amount means a mismatch failure whatever the code.
     /// </summary>
     public async Task<Result<ValidatePaymentResponse>> ValidatePaymentProviderResponse(string transactionRefNo, string responseCode, string responseMessage, string jsonResponse, string? responseAmount, string? bankCode,string? responsePaymentRefNumber, string? providerCode = null, CancellationToken cancellationToken = default)
     {
@@ -175,6 +175,16 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
         // Everything below needs an existing log; an unknown reference skips to the final return.
         if (transLog != null || transLog is not null)
         {
+            // A log already paid keeps its receipt, its success and its upload flags: a reply that
+            // comes again writes nothing and is answered with what the log holds.
+            if (transLog.TransactionSuccessful == true)
+            {
+                response.IsSuccessful = true;
+                response.ReceiptNo = transLog.ReceiptNumber;
+                response.ResponseMessage = transLog.TransactionStatusMessage;
+                return response;
+            }
+
             string amountPaid = Convert.ToString(transLog.AmountPaid);
             string transactionRefNumber = Convert.ToString(transLog.TransactionReferenceNumber);
 
@@ -185,6 +195,7 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
             // The reply amount loses its dots and then its commas, e.g. "1,500.00" becomes
             // "150000" and matches the example above; a blank reply becomes "0". Both sides must
             // therefore carry the same number of decimal digits to compare equal.
+            var replyAmount = responseAmount;
             responseAmount = !string.IsNullOrWhiteSpace(responseAmount) ? string.Concat(responseAmount.Split('.')) : "0";
             responseAmount = !string.IsNullOrWhiteSpace(responseAmount) ? string.Concat(responseAmount.Split(',')) : "0";
 
@@ -248,9 +259,11 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
             // this DTO and response.
             if (Convert.ToInt64(responseAmount) != Convert.ToInt64(amountPaced))
             {
+                // The message shows the reply amount as it came, not the digit string compared above.
+                _ = double.TryParse(replyAmount, out var replyAmountShown);
                 updateTransLogDto = new()
                 {
-                    TransactionStatusMessage = $"Amount {Convert.ToDouble(amountPaid):N2} Paid Mismatched From Payment Switch Payment {Convert.ToDouble(responseAmount):N2}, Please contact the administrator. - {responseMessage}",
+                    TransactionStatusMessage = $"Amount {Convert.ToDouble(amountPaid):N2} Paid Mismatched From Payment Switch Payment {replyAmountShown:N2}, Please contact the administrator. - {responseMessage}",
                     TransactionStatusCode = responseCode,
                     TransactionReferenceNumber = transactionRefNo,
                     PaymentGateWayJsonResponse = jsonResponse,
@@ -258,11 +271,11 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
                 };
 
                 response.IsSuccessful = false;
-                response.ResponseMessage = $"Amount {Convert.ToDouble(amountPaid):N2} Paid Mismatched From Payment Switch Payment {Convert.ToDouble(responseAmount):N2}, Please contact the administrator. - {responseMessage}";
+                response.ResponseMessage = $"Amount {Convert.ToDouble(amountPaid):N2} Paid Mismatched From Payment Switch Payment {replyAmountShown:N2}, Please contact the administrator. - {responseMessage}";
             }
 
-            // Runs once for any found log, so every reply, including a rejected one, overwrites
-            // the row's status and raw JSON.
+            // Runs once for any found log not yet paid, so every reply, including a rejected one,
+            // overwrites the row's status and raw JSON.
             await UpdatePaymentTransactionLogs(updateTransLogDto);
 
             return response;
@@ -397,7 +410,9 @@ LIMIT @Limit";
         {
             byte[] imageBytes = await httpClient.GetByteArrayAsync(imageUrl);
 
-            string extension = System.IO.Path.GetExtension(imageUrl)?.Replace(".", "").ToLower() ?? "png";
+            // The extension is read from the URL's path, so a query string does not count; none gives png.
+            string extension = System.IO.Path.GetExtension(new Uri(imageUrl).AbsolutePath).Replace(".", "").ToLower();
+            extension = extension == "" ? "png" : extension;
             string base64 = Convert.ToBase64String(imageBytes);
 
             return $"data:image/{extension};base64,{base64}";

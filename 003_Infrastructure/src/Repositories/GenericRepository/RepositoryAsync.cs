@@ -45,8 +45,9 @@ public class RepositoryAsync<TEntity, TEntityId> where TEntity : Entity<TEntityI
     /// </summary>
     public async Task<IReadOnlyList<TEntity>> GetPagedReponseAsync(int pageNumber, int pageSize, CancellationToken cancellationToken)
     {
-        // No OrderBy is applied, so the database may return pages in an unstable order.
+        // Ordered by key, so successive pages neither overlap nor skip rows.
         return await DbContext.Set<TEntity>()
+            .OrderBy(entity => entity.Id)
             .Skip((pageNumber - 1) * pageSize)
             .Take(pageSize)
             .AsNoTracking()
