@@ -91,10 +91,11 @@ public static class DependencyInjection
         var DisplayName = configuration["MailSettingsCredentials:SenderDisplayName"];
 
         // Missing mail keys give null strings; port must parse as an integer or Convert.ToInt32
-        // throws at startup (a null port becomes 0).
+        // throws when a mail is sent (a null port becomes 0). Each mail gets a client of its own,
+        // as one SmtpClient cannot send two mails at once.
         services.AddFluentEmail(emailFrom!, DisplayName!)
             .AddRazorRenderer()
-            .AddSmtpSender(new System.Net.Mail.SmtpClient(host)
+            .AddSmtpSender(() => new System.Net.Mail.SmtpClient(host)
             {
                 UseDefaultCredentials = false,
                 Port = Convert.ToInt32(port),

@@ -138,12 +138,13 @@ internal sealed class EmailService : IEmailService
 
         while (attempt < retryCount)
         {
-            // The protocol log is appended to smtp-log.txt in the working directory on every
-            // attempt, and it includes the full SMTP dialogue.
-            using (var protocolLogger = new ProtocolLogger("smtp-log.txt", true))
-            using (var client = new MailKit.Net.Smtp.SmtpClient(protocolLogger))
+            try
             {
-                try
+                // The protocol log is appended to smtp-log.txt in the working directory on every
+                // attempt, and it includes the full SMTP dialogue. Opening it is part of the
+                // attempt, so a log another send holds open fails this attempt, not the call.
+                using (var protocolLogger = new ProtocolLogger("smtp-log.txt", true))
+                using (var client = new MailKit.Net.Smtp.SmtpClient(protocolLogger))
                 {
                     var emailMessage = new MimeMessage();
                     emailMessage.From.Add(new MailboxAddress(_mailSettings.SenderDisplayName, _mailSettings.EmailFrom));
@@ -197,14 +198,14 @@ internal sealed class EmailService : IEmailService
                     mailSent = true;
                     break;
                 }
-                catch (Exception ex)
+            }
+            catch (Exception ex)
+            {
+                _logger.LogCritical(ex, $"Failed to send email. Attempt {attempt + 1} of {retryCount}.");
+                mailSent = false;
+                if (attempt < retryCount - 1)
                 {
-                    _logger.LogCritical(ex, $"Failed to send email. Attempt {attempt + 1} of {retryCount}.");
-                    mailSent = false;
-                    if (attempt < retryCount - 1)
-                    {
-                        await Task.Delay(delay);
-                    }
+                    await Task.Delay(delay);
                 }
             }
 
@@ -220,7 +221,7 @@ internal sealed class EmailService : IEmailService
     {
         try
         {
-            using var _smtpClient = new System.Net.Mail.SmtpClient();
+            using var _smtpClient = new System.Net.Mail.SmtpClient(_mailSettings.SmtpHost, _mailSettings.SmtpPort);
 
             // When the recipient is null or blank, the message goes to DevelopmentEmail instead.
             var recipientAddress = string.IsNullOrWhiteSpace(recipient?.Value)
