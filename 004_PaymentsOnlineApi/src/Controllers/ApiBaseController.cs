@@ -13,6 +13,6 @@ public abstract class ApiBaseController : ControllerBase
     private IConfiguration _iConfiguration;
     private AppSettings _appSettings;
     protected ISender Sender => _sender ??= HttpContext.RequestServices.GetService<ISender>();
-    protected IConfiguration Configuration => _iConfiguration ??= HttpContext.RequestServices.GetRequiredService<IOptions<IConfiguration>>().Value;
+    protected IConfiguration Configuration => _iConfiguration ??= HttpContext.RequestServices.GetRequiredService<IConfiguration>();
     protected AppSettings AppSetting => _appSettings ??= HttpContext.RequestServices.GetRequiredService<IOptions<AppSettings>>().Value;
 }
