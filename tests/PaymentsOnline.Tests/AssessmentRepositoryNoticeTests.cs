@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Application.Abstractions.ExternalServiceCommunication;
 using Domain.Dtos.AssessmentRepositoryService;
@@ -24,10 +22,7 @@ public class AssessmentRepositoryNoticeTests(PaymentsDatabase database) : IClass
 
     public async Task InitializeAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-        listener.Stop();
+        var url = $"http://localhost:{PaymentsApi.FreePort()}/";
 
         _repository = WebApplication.Create(["--urls", url]);
         _repository.MapPost("/api/v1/Invoice/int/processAssessmentTransaction", async (HttpRequest request) =>

@@ -108,15 +108,14 @@ public class PaymentProviderRouteServiceTests : IClassFixture<PaymentsDatabase>,
         Assert.Equal("InterSwitch", await routeService.GetNextGatewayAsync("ElvelixPaymentSwitch"));
         Assert.Equal("ElvelixPaymentSwitch", await routeService.GetNextGatewayAsync("InterSwitch"));
 
-        const string gateways = "UPDATE \"Settings\".\"PaymentProvider\" SET \"IsActive\" = @active";
-        await _database.ScalarAsync<object>(gateways, ("active", false));
+        await _database.SetGatewaysActiveAsync(false);
         try
         {
             Assert.Null(await routeService.GetNextGatewayAsync());
         }
         finally
         {
-            await _database.ScalarAsync<object>(gateways, ("active", true));
+            await _database.SetGatewaysActiveAsync(true);
         }
     }
 

@@ -66,8 +66,7 @@ public class PaymentsApiTests(PaymentsApi api)
     public async Task Post_and_retry_with_no_active_gateway_are_refused_with_the_reason()
     {
         var earlier = await api.PostPaymentAsync();
-        const string gateways = "UPDATE \"Settings\".\"PaymentProvider\" SET \"IsActive\" = @active";
-        await api.Database.ScalarAsync<object>(gateways, ("active", false));
+        await api.Database.SetGatewaysActiveAsync(false);
         try
         {
             var posted = await _client.PostAsJsonAsync("/api/v1/payment/postTransaction", PaymentsApi.PaymentRequest());
@@ -81,7 +80,7 @@ public class PaymentsApiTests(PaymentsApi api)
         }
         finally
         {
-            await api.Database.ScalarAsync<object>(gateways, ("active", true));
+            await api.Database.SetGatewaysActiveAsync(true);
         }
     }
 

@@ -36,6 +36,12 @@ public sealed class PaymentsDatabase : IAsyncLifetime
         await new NpgsqlCommand($"DROP DATABASE IF EXISTS {_name} WITH (FORCE)", server).ExecuteNonQueryAsync();
     }
 
+    /// <summary>
+    /// Turns every payment gateway of the merchant on or off.
+    /// </summary>
+    public Task SetGatewaysActiveAsync(bool active) =>
+        ScalarAsync<object>("UPDATE \"Settings\".\"PaymentProvider\" SET \"IsActive\" = @active", ("active", active));
+
     public async Task<T?> ScalarAsync<T>(string sql, params (string Name, object Value)[] parameters)
     {
         await using var connection = new NpgsqlConnection(ConnectionString);
