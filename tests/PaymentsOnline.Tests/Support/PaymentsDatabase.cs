@@ -3,7 +3,7 @@ using Npgsql;
 namespace PaymentsOnline.Tests.Support;
 
 /// <summary>
-/// A new database made from 003_Infrastructure/Database/PaymentsOnline.sql for one test class, on
+/// A new database made from Infrastructure/Database/PaymentsOnline.sql for one test class, on
 /// the PostgreSQL server that scripts/database starts (PAYMENTS_TEST_POSTGRES overrides where).
 /// </summary>
 public sealed class PaymentsDatabase : IAsyncLifetime
