@@ -37,7 +37,7 @@ public class PaymentProviderRouteServiceTests : IClassFixture<PaymentsDatabase>,
         if (await providers.GetProviderByNameAsync("InterSwitch") is null)
         {
             var merchant = await scope.ServiceProvider.GetRequiredService<IMerchantRepository>().GetMerchantByCodeAsync();
-            await providers.AddAsync(PaymentProvider.CreatePaymentProviderName("InterSwitch", "http://localhost/", "pay", "044",
+            await providers.AddAsync(PaymentProvider.CreatePaymentProvider("InterSwitch", "http://localhost/", "pay", "044",
                 "Second Bank", "0441", "Main", merchant.Id, "ISW1", "WEB"));
             await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         }

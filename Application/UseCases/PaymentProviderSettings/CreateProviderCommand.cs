@@ -65,7 +65,7 @@ namespace Application.UseCases.PaymentProviderSettings
             try
             {
                 // Call factory method to create new payment provider
-                var createNewProvider = PaymentProvider.CreatePaymentProviderName(
+                var createNewProvider = PaymentProvider.CreatePaymentProvider(
             request.ProviderName,
             request.BaseUrlAddress,
             request.BaseUrlMethod,

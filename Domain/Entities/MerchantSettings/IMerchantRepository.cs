@@ -8,6 +8,6 @@ public interface IMerchantRepository
     /// <summary>
     /// Code parameter is optional and defaults to null.
     /// </summary>
-    Task<Merchant> GetMerchantByCodeAsync(string stateCode = null, CancellationToken cancellationToken = default);
+    Task<Merchant> GetMerchantByCodeAsync(string merchantCode = null, CancellationToken cancellationToken = default);
    Merchant GetMerchantByCode(string merchantCode= null);
 }

@@ -9,7 +9,7 @@ using Domain.Primitives;
 namespace Domain.Entities.MerchantSettings;
 
 /// <summary>
-/// Aggregate for a merchant's settings. Instances come only from CreateStateUrl or from the
+/// Aggregate for a merchant's settings. Instances come only from CreateMerchant or from the
 /// parameterless constructor used when materialising.
 /// </summary>
 public sealed class Merchant : Entity<MerchantId>
@@ -79,9 +79,9 @@ public sealed class Merchant : Entity<MerchantId>
     /// Always assigns a new random id; the dto supplies every other value, including IsDeleted,
     /// unchecked.
     /// </summary>
-    public static Merchant CreateStateUrl(MerchantDto stateUrlDto)
+    public static Merchant CreateMerchant(MerchantDto merchantDto)
     {
-        return new Merchant(MerchantId.New(), stateUrlDto);
+        return new Merchant(MerchantId.New(), merchantDto);
     }
     
     #endregion
@@ -102,7 +102,7 @@ public record MerchantId(Guid Value)
 
 #region dto
 /// <summary>
-/// Input shape for CreateStateUrl. String fields default to empty rather than null, while the bools
+/// Input shape for CreateMerchant. String fields default to empty rather than null, while the bools
 /// and the failure window default to false and zero.
 /// </summary>
 public class MerchantDto {

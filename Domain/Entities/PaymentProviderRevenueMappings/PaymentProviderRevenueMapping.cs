@@ -51,9 +51,9 @@ public sealed class PaymentProviderRevenueMapping : Entity<PaymentProviderRevenu
     public Merchant Merchant { get; private set; }
 
     /// <summary>
-    /// Despite its name, this factory builds a revenue mapping with a fresh Guid identifier.
+    /// Builds a revenue mapping with a fresh Guid identifier.
     /// </summary>
-    public static PaymentProviderRevenueMapping CreatePaymentGatewayFailureLogs(PaymentProviderId paymentProviderId,MerchantId merchantId,
+    public static PaymentProviderRevenueMapping CreatePaymentProviderRevenueMapping(PaymentProviderId paymentProviderId,MerchantId merchantId,
         string revenueCode) 
     {
         return new(

@@ -11,7 +11,7 @@ public interface IPaymentProviderRepository
     /// <summary>
     /// Returns null when no provider matches the given name.
     /// </summary>
-    Task<PaymentProvider?> GetProviderByNameAsync(string stateCode, CancellationToken cancellationToken = default);
+    Task<PaymentProvider?> GetProviderByNameAsync(string providerName, CancellationToken cancellationToken = default);
     Task<List<PaymentProvider>> GetPaymentProvidersAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Lookup yields the revenue mapping, not the provider, or null when the code has none.

@@ -1,7 +1,7 @@
 /*
  * Models a payment gateway tied to one merchant, with its endpoint address and method, bank and
  * branch details, provider code and channel code. New providers come only from
- * CreatePaymentProviderName, which generates the id and marks the provider active. The private
+ * CreatePaymentProvider, which generates the id and marks the provider active. The private
  * parameterless constructor serves materialization by Entity Framework Core and starts the four
  * related collections (failure logs, revenue mappings, transaction logs and merchant links) as
  * empty lists. State changes only through private setters, so no shown code alters a provider
@@ -91,7 +91,7 @@ public sealed class PaymentProvider : Entity<PaymentProviderId>
     /// <summary>
     /// IsActive is always passed as true here, so every newly created provider starts active.
     /// </summary>
-    public static PaymentProvider CreatePaymentProviderName (string paymentProviderName,
+    public static PaymentProvider CreatePaymentProvider(string paymentProviderName,
                                                              string BaseUrlAddress,
                                                             string BaseUrlMethod,
                                                             string SentBankCode,
