@@ -5,8 +5,8 @@ namespace Application.Abstractions
 
     public interface IMerchantTenantProvider
     {
-        Merchant GetMerchant(IMerchantRepository _imerchantRepository);
-        string GetMerchantCodeAsync();
+        Merchant GetMerchant(IMerchantRepository merchantRepository);
+        string GetMerchantCode();
         string GetConnectionString();
     }
 }

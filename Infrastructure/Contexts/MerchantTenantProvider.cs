@@ -23,12 +23,12 @@ public sealed class MerchantTenantProvider : IMerchantTenantProvider
     /// <summary>
     /// Null when no merchant has the configured code.
     /// </summary>
-    public Merchant GetMerchant(IMerchantRepository _imerchantRepository)
+    public Merchant GetMerchant(IMerchantRepository merchantRepository)
     {
-        return _imerchantRepository.GetMerchantByCode(GetMerchantCodeAsync());
+        return merchantRepository.GetMerchantByCode(GetMerchantCode());
     }
 
-    public string GetMerchantCodeAsync()
+    public string GetMerchantCode()
     {
         return _appSettings.MerchantCode;
     }

@@ -48,7 +48,7 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
         if (merchant is null)
         {
             var merchantError = new Error("PostTransactionError.InvalidMerchant",
-                    $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCodeAsync()} was not found");
+                    $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCode()} was not found");
             return Result.Failure<PostTransactionResponse>(merchantError);
         }
 

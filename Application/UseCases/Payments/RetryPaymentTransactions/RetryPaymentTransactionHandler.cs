@@ -53,7 +53,7 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         if (_merchant is null)
         {
             return Result.Failure<PostTransactionResponse?>(
-                new("RetryTransactionError.InvalidMerchant", $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCodeAsync()} was not found"));
+                new("RetryTransactionError.InvalidMerchant", $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCode()} was not found"));
         }
 
         //First we need to check if the transactionId in the encoded request object 
