@@ -47,17 +47,17 @@ namespace Application.UseCases.PaymentProviderSettings
         {
             // Provider names must be unique, so an existing provider with this name stops the
             // command before anything is added.
-            var iProvider = await _ipaymentProviderRepository.GetProviderByNameAsync(request.ProviderName, cancellationToken);
-            if (iProvider is not null)
+            var existingProvider = await _ipaymentProviderRepository.GetProviderByNameAsync(request.ProviderName, cancellationToken);
+            if (existingProvider is not null)
             {
                 return Result.Failure<string>(new Error("CreateProviderError.Exist", $"This provider {request.ProviderName} already exist."));
             }
             // The configured merchant is fetched with a null code, and its Id, not SentMerchantId
             // from the request, is stored on the new provider.
-            var ImerphantCountry = await _iMerchantRepository.GetMerchantByCodeAsync(null, cancellationToken);
+            var merchant = await _iMerchantRepository.GetMerchantByCodeAsync(null, cancellationToken);
             // With no merchant configured there is nothing to link the provider to, so the command
             // fails before creating it.
-            if (ImerphantCountry is null)
+            if (merchant is null)
             {
                 return Result.Failure<string>(new Error("GetMerchant.NotConfigure", $"Merchant code this request is yet to be configure."));
             }
@@ -73,7 +73,7 @@ namespace Application.UseCases.PaymentProviderSettings
             request.SentBankName,
             request.SentBranchCode,
             request.SentBranchName,
-            ImerphantCountry.Id,
+            merchant.Id,
             request.PaymentProviderCode,
             request.ChannelCode);
 
