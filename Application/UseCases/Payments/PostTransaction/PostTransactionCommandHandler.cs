@@ -105,7 +105,7 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
             MerchantCode = merchant.Code,
             Surname = request.Surname,
             OtherNames = !string.IsNullOrEmpty(request.OtherNames) 
-                ? Convert.ToString(request.OtherNames) : null,
+                ? request.OtherNames : null,
             Address = request.Address,
             Email = request.Email,
             PhoneNumber = request.PhoneNo,
@@ -116,20 +116,20 @@ internal class PostTransactionCommandHandler(IMerchantRepository merchantReposit
             AssessedAmount = string.IsNullOrWhiteSpace(request.AssessedAmount?.ToString())
                 ? 0 : Convert.ToDecimal(request.AssessedAmount),
             AmountPaid =   string.IsNullOrWhiteSpace(request.AmountPaid.ToString())
-                ? 0 : Convert.ToDecimal(request.AmountPaid),
+                ? 0 : request.AmountPaid,
             PaymentGateWay = string.IsNullOrEmpty(revenuePaymentProviderConfig?.PaymentProvider.Name)
                 ? paymentGateway : revenuePaymentProviderConfig.PaymentProvider.Name,
             AllowPartPayment = request.AllowPartPayment,
             CountryName = request.CountryName,
             StateName = request.StateName,
             City = request.City,
-            Area = string.IsNullOrEmpty(request.Area) ? null : Convert.ToString(request.Area),
-            LGA = string.IsNullOrEmpty(request.Lga) ? null : Convert.ToString(request.Lga),
+            Area = string.IsNullOrEmpty(request.Area) ? null : request.Area,
+            LGA = string.IsNullOrEmpty(request.Lga) ? null : request.Lga,
             AssessmentNumber = string.IsNullOrEmpty(request.AssessmentNumber)
-                ? null : Convert.ToString(request.AssessmentNumber),
-            PayerUtin= string.IsNullOrEmpty(request.PayerUtin) ? null : Convert.ToString(request.PayerUtin),
+                ? null : request.AssessmentNumber,
+            PayerUtin= string.IsNullOrEmpty(request.PayerUtin) ? null : request.PayerUtin,
             PaymentPeriod = string.IsNullOrEmpty(request.PaymentPeriod) 
-                ? null : Convert.ToString(request.PaymentPeriod),
+                ? null : request.PaymentPeriod,
             PayerType = request.PayerType,
             DateCreated = DateTime.Now,
             PaymentProviderId = revenuePaymentProviderConfig is null ? paymentProviderId : revenuePaymentProviderConfig.PaymentProvider.Id.Value,
