@@ -45,26 +45,26 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         //Log request body
         _logger.LogInformation("Request: {@Request}", request);
 
-        Merchant? _merchant = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
-        _logger.LogInformation("MerchantCode: {MerchantCode}, {MerchantName}", _merchant?.Code, _merchant?.Name);
+        Merchant? merchant = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
+        _logger.LogInformation("MerchantCode: {MerchantCode}, {MerchantName}", merchant?.Code, merchant?.Name);
 
         // The merchant comes from the tenant context, not from the request, so the message names
         // the code the tenant provider looked for.
-        if (_merchant is null)
+        if (merchant is null)
         {
             return Result.Failure<PostTransactionResponse?>(
                 new("RetryTransactionError.InvalidMerchant", $"This merchant with the specified code {_iMerchantTenantProvider.GetMerchantCode()} was not found"));
         }
 
         //First we need to check if the transactionId in the encoded request object 
-        string? transactionId2 = "";
+        string? transactionId = "";
         // The id source is resolved only when exactly one of TransactionId and EncodedRequest is
-        // set. If both or neither are set, transactionId2 stays empty and the lookup below runs
+        // set. If both or neither are set, transactionId stays empty and the lookup below runs
         // with an empty id.
         if (string.IsNullOrWhiteSpace(request.TransactionId)
             && !string.IsNullOrWhiteSpace(request.EncodedRequest))
         {
-            transactionId2 = EncoderAndDecoderKey.EncoderAndDecoder(request.EncodedRequest, "Decode") ?? "";
+            transactionId = EncoderAndDecoderKey.EncoderAndDecoder(request.EncodedRequest, "Decode") ?? "";
         }
 
         // A plain TransactionId wins only when no encoded request accompanies it; the two branches
@@ -72,13 +72,13 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         if (!string.IsNullOrWhiteSpace(request.TransactionId)
             && string.IsNullOrWhiteSpace(request.EncodedRequest))
         {
-            transactionId2 = request.TransactionId;
+            transactionId = request.TransactionId;
         }
 
         // The failure message below quotes request.TransactionId, not the resolved id, so for an
         // encoded request it shows an empty value.
-        TransactionLog? opresult = await _iTransactionLogRepository.GetByIdAsync(transactionId2, cancellationToken);
-        if (opresult is null)
+        TransactionLog? originalLog = await _iTransactionLogRepository.GetByIdAsync(transactionId, cancellationToken);
+        if (originalLog is null)
         {
             return Result.Failure<PostTransactionResponse?>(
                 new("RetryransactionError.TransactionExist", $"This transaction id {request.TransactionId} does not exist"));
@@ -95,17 +95,17 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
                 new("RetryTransactionError.TransactionRefNumberGenerartorFail", "Internal server error, unable able to generate unique transaction reference number."));
         }
         //TransactionLogId is a unique generated number by this service. Not to be confused with original transction log id sent in request body
-        TransactionLog? transaxLog = await _iTransactionLogRepository.GetTransactionLogByTransRefNoAsync(transactionRfNo, cancellationToken);
+        TransactionLog? existingLog = await _iTransactionLogRepository.GetTransactionLogByTransRefNoAsync(transactionRfNo, cancellationToken);
 
         // The new reference must not already belong to a log. This guards against the generator
         // handing out a number that is already in use.
-        if (transaxLog is not null)
+        if (existingLog is not null)
         {
             return Result.Failure<PostTransactionResponse?>(
                 new("RetryTransactionError.TransactionExist", $"This transaction id {transactionRfNo} already exist"));
         }
         //Get the payment provider Id from revenue mapping table or from unique payment provider configuration for this merchant
-        var revenueMapping = await _iPaymentProviderRepository.GetPaymentProvidersByRevenueCodeAsync(opresult.RevenueCode, cancellationToken);
+        var revenueMapping = await _iPaymentProviderRepository.GetPaymentProvidersByRevenueCodeAsync(originalLog.RevenueCode, cancellationToken);
         string paymentProviderName = string.Empty;
         var providerId = Guid.Empty;
 
@@ -136,51 +136,51 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
         {
             TransactionLogId = Guid.NewGuid(),
             TransactionReferenceNumber = transactionRfNo,
-            MerchantCode = _merchant.Code,
-            Surname = opresult.Surname,
-            OtherNames = !string.IsNullOrEmpty(opresult.OtherNames) ? opresult.OtherNames : null,
-            Address = opresult.Address,
-            Email = opresult.Email,
-            PhoneNumber = opresult.PhoneNumber,
-            RevenueName = opresult.RevenueName,
-            RevenueCode = opresult.RevenueCode,
-            AgencyName = opresult.AgencyName,
-            AgencyCode = opresult.AgencyCode,
-            AssessedAmount = string.IsNullOrWhiteSpace(opresult.AssessedAmount.ToString()) ? decimal.Zero : Convert.ToDecimal(opresult.AssessedAmount),
-            AmountPaid = string.IsNullOrWhiteSpace(opresult.AmountPaid.ToString()) ? decimal.Zero : Convert.ToDecimal(opresult.AmountPaid),
+            MerchantCode = merchant.Code,
+            Surname = originalLog.Surname,
+            OtherNames = !string.IsNullOrEmpty(originalLog.OtherNames) ? originalLog.OtherNames : null,
+            Address = originalLog.Address,
+            Email = originalLog.Email,
+            PhoneNumber = originalLog.PhoneNumber,
+            RevenueName = originalLog.RevenueName,
+            RevenueCode = originalLog.RevenueCode,
+            AgencyName = originalLog.AgencyName,
+            AgencyCode = originalLog.AgencyCode,
+            AssessedAmount = string.IsNullOrWhiteSpace(originalLog.AssessedAmount.ToString()) ? decimal.Zero : Convert.ToDecimal(originalLog.AssessedAmount),
+            AmountPaid = string.IsNullOrWhiteSpace(originalLog.AmountPaid.ToString()) ? decimal.Zero : Convert.ToDecimal(originalLog.AmountPaid),
             PaymentGateWay = string.IsNullOrEmpty(revenueMapping?.PaymentProvider.Name) ? paymentProviderName : revenueMapping.PaymentProvider.Name,
-            AllowPartPayment = opresult.AllowPartPayment,
-            CountryName = opresult.CountryName,
-            StateName = opresult.StateName,
-            City = opresult.City,
-            Area = string.IsNullOrEmpty(opresult.Area) ? null : opresult.Area,
-            LGA = string.IsNullOrEmpty(opresult.LGA) ? null : opresult.LGA,
-            AssessmentNumber = string.IsNullOrEmpty(opresult.AssessmentNumber) ? null : opresult.AssessmentNumber,
-            PayerUtin = string.IsNullOrEmpty(opresult.PayerUtin) ? null : opresult.PayerUtin,
-            PaymentPeriod = string.IsNullOrEmpty(opresult.PaymentPeriod) ? null : opresult.PaymentPeriod,
-            PayerType = opresult.PayerType,
+            AllowPartPayment = originalLog.AllowPartPayment,
+            CountryName = originalLog.CountryName,
+            StateName = originalLog.StateName,
+            City = originalLog.City,
+            Area = string.IsNullOrEmpty(originalLog.Area) ? null : originalLog.Area,
+            LGA = string.IsNullOrEmpty(originalLog.LGA) ? null : originalLog.LGA,
+            AssessmentNumber = string.IsNullOrEmpty(originalLog.AssessmentNumber) ? null : originalLog.AssessmentNumber,
+            PayerUtin = string.IsNullOrEmpty(originalLog.PayerUtin) ? null : originalLog.PayerUtin,
+            PaymentPeriod = string.IsNullOrEmpty(originalLog.PaymentPeriod) ? null : originalLog.PaymentPeriod,
+            PayerType = originalLog.PayerType,
             DateCreated = DateTime.Now,
             PaymentProviderId = revenueMapping is null ? providerId : revenueMapping.PaymentProvider.Id.Value,
-            SignaturePath = _merchant.AuthorizedSignature
+            SignaturePath = merchant.AuthorizedSignature
         };
         try
         {
-            TransactionLog TransactionLog = Domain.Entities.PaymentTransactionsLog.TransactionLog.CreatePaymentTransactionLog(dto);
+            TransactionLog newLog = Domain.Entities.PaymentTransactionsLog.TransactionLog.CreatePaymentTransactionLog(dto);
 
-            await _iTransactionLogRepository.AddAsync(TransactionLog, cancellationToken);
-            var opera = await _unitOfWork.SaveChangesAsync(cancellationToken);
+            await _iTransactionLogRepository.AddAsync(newLog, cancellationToken);
+            var savedRows = await _unitOfWork.SaveChangesAsync(cancellationToken);
 
             // Payment is sent only after the new log is saved, so every call to a provider has a
             // stored record to update.
-            if (opera > 0)
+            if (savedRows > 0)
             {
                 // This re-reads the saved row by its reference number, which is the key passed to
                 // GetByIdAsync, so the later update works on the tracked entity.
-                TransactionLog? op = await _iTransactionLogRepository.GetByIdAsync(TransactionLog.TransactionReferenceNumber, cancellationToken);
+                TransactionLog? savedLog = await _iTransactionLogRepository.GetByIdAsync(newLog.TransactionReferenceNumber, cancellationToken);
                 // Rotation takes precedence: when PaymentProviderBase is set, every path in this
                 // block returns, so RevenueItemPaymentProviderBase is checked only for merchants
                 // without rotation.
-                if (_merchant.PaymentProviderBase)
+                if (merchant.PaymentProviderBase)
                 {
                     //Get next balance payment provider
                     var nxtGatewayResult = await _iPaymentProviderRouteService
@@ -202,7 +202,7 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
                         // carries the provider chosen before rotation.
                         var paymentProcessResult = await _iPaymentProviderRouteService
                             .ProcessPaymentWithRoundRobinAsync(dto, nxtGatewayResult, providerCount,
-                            _merchant.PaymentProviderFailureWindow, cancellationToken);
+                            merchant.PaymentProviderFailureWindow, cancellationToken);
 
                         if (paymentProcessResult is not null && paymentProcessResult.IsSuccess)
                         {
@@ -215,11 +215,11 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
                             };
 
                             //Update balance payment provider
-                            var transactionLog = Domain.Entities.PaymentTransactionsLog.TransactionLog.UpdatePaymentTransactionLogs(op, transactionUpdateDto);
+                            var transactionLog = Domain.Entities.PaymentTransactionsLog.TransactionLog.UpdatePaymentTransactionLogs(savedLog, transactionUpdateDto);
                             _iTransactionLogRepository.Update(transactionLog);
                             // The save result is not checked, so a failed gateway update still
                             // returns the provider's success.
-                            var updt = await _unitOfWork.SaveChangesAsync(cancellationToken);
+                            await _unitOfWork.SaveChangesAsync(cancellationToken);
 
                             return Result.Success(paymentProcessResult.Value);
                         }
@@ -232,11 +232,11 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
                     else if (nxtGatewayResult is null)
                     {
                         return Result.Failure<PostTransactionResponse?>(
-                            new("PaymentProviderError.NotFound", $"Payment provider(s) are yet to be configure for this merchant {_merchant.Name} kindly contact the admin."));
+                            new("PaymentProviderError.NotFound", $"Payment provider(s) are yet to be configure for this merchant {merchant.Name} kindly contact the admin."));
                     }
                 }
 
-                if (_merchant.RevenueItemPaymentProviderBase)
+                if (merchant.RevenueItemPaymentProviderBase)
                 {
                     // With revenue-item routing, the gateway comes only from the dto. It can be
                     // null or empty, and only null is rejected here.
@@ -245,32 +245,30 @@ internal class RetryPaymentTransactionHandler : IHandlerWrapper<RetryPaymentTran
                         return Result.Failure<PostTransactionResponse?>(
                             new("MerchantProviderError.NotFound", $"We are sorry, something went wrong at our end. " +
                             $"Unable to assign valid Payment provider to process this transaction {dto.TransactionReferenceNumber}" +
-                            $" this merchant:- {_merchant.Name}. kindly contact the admin."));
+                            $" this merchant:- {merchant.Name}. kindly contact the admin."));
                     }
 
                     if (dto.PaymentGateWay is not null)
                     {
-                        var paymentProcessRodResult = await _iPaymentProviderRouteService
+                        var paymentProcessResult = await _iPaymentProviderRouteService
                             .ProcessPaymentWithPaymentProviderAsync(dto, dto.PaymentGateWay, cancellationToken);
 
-                        if (paymentProcessRodResult is not null && paymentProcessRodResult.IsSuccess)
+                        if (paymentProcessResult is not null && paymentProcessResult.IsSuccess)
                         {
-                            var post = paymentProcessRodResult.Value;
-
                             // Returns the provider's value directly, relying on an implicit
                             // conversion to Result.
-                            return post;
+                            return paymentProcessResult.Value;
                         }
                         else
                         {
                             return Result.Failure<PostTransactionResponse?>(
-                            new("PaymentGateWay.Unsuccessful", paymentProcessRodResult?.Error.Name));
+                            new("PaymentGateWay.Unsuccessful", paymentProcessResult?.Error.Name));
                         }
                     }
                 }
 
                 //Payment provider not assigned to this merchant
-                op = null;
+                savedLog = null;
             }
 
             // This is reached when the save wrote no rows, or when the merchant has neither
