@@ -58,7 +58,6 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             var transactionId = request.TransactionId;
             var info = new CultureInfo("en-US", false).TextInfo;
             var response = new VerifyTransactionResponse();
-            new PdfConverterRequest();
 
             try
             {
@@ -73,25 +72,22 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
                     }
                 }
 
-                if (transLog is null || transLog is null)
+                if (transLog is null)
                 {
                     return Result.Failure<VerifyTransactionResponse>(new Domain.Primitives.Error("PrintPaymentError.InvalidTransactionId", $"This transaction id {transactionId} does not exist"));
                 }
 
                 // Format amount and date
-                _ = double.TryParse(transLog.AmountPaid?.ToString().Trim(), out double amount) is true
-                    ? Convert.ToDouble(amount).ToString("N2") : null;
-
                 var amountPaid = $"{Convert.ToDouble(transLog?.AmountPaid):n2}";
                 var transactionDateTime = string.Format("{0:dddd, d MMMM yyyy}", transLog?.DateCreated);
                 var paymentReferenceNumber = string.Empty;
 
-                if ((transLog?.PaymentGateWayJsonResponse != null || transLog?.PaymentGateWayJsonResponse != null)
+                if (transLog?.PaymentGateWayJsonResponse != null
                     && transLog?.TransactionSuccessful == true)
                 {
-                    bool provider = await _iPaymentProviderRepository.GetProviderByNameAsync(transLog.PaymentGateWay, cancellationToken) is null;
+                    bool providerNotFound = await _iPaymentProviderRepository.GetProviderByNameAsync(transLog.PaymentGateWay, cancellationToken) is null;
 
-                    if (provider)
+                    if (providerNotFound)
                     {
                         _logger.LogError("Request in PrintPaymentTransactionHandler: {@Request}", "Mismatched Payment provider " + transLog.PaymentGateWay + " detected. Kindly contact the admin.");
                         return Result.Failure<VerifyTransactionResponse>(new Domain.Primitives.Error("PaymentProvider.Mismatch", "Mismatched Payment provider " + transLog.PaymentGateWay + " detected. Kindly contact the admin."));
@@ -135,7 +131,7 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
                     response.FileByteArray = receiptFile;
                     return Result.Success(response);
                 }
-                else if ((transLog?.PaymentGateWayJsonResponse != null || transLog?.PaymentGateWayJsonResponse != null)
+                else if (transLog?.PaymentGateWayJsonResponse != null
                          && transLog?.TransactionSuccessful == false)
                 {
                     response = new VerifyTransactionResponse()
@@ -151,7 +147,7 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
 
                     return Result.Failure<VerifyTransactionResponse>(response, new Domain.Primitives.Error("PrintPaymentError.Payment Unsuccessful", "unable to send mail due to invalid email address " + paymentReferenceNumber + " supplied."));
                 }
-                else if (transLog.PaymentGateWayJsonResponse is null && transLog.PaymentGateWayJsonResponse is null
+                else if (transLog.PaymentGateWayJsonResponse is null
                     && transLog.TransactionSuccessful is null)
                 {
                     var provider = await _iPaymentProviderRepository.GetProviderByNameAsync(transLog.PaymentGateWay, cancellationToken);
@@ -262,11 +258,8 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             return _configuration["ServiceBaseUrl"] ?? _configuration["AppSettings:ServiceBaseUrl"] ?? throw new InvalidOperationException("ServiceBaseUrl is not configured");
         }
 
-        private async Task<(bool status, string message, string fileName, byte[] receiptFile)> GenerateReceipt(VerifyTransactionResponse VerifyTransactionResponse, TransactionLog transLog)
+        private async Task<(bool status, string message, string fileName, byte[] receiptFile)> GenerateReceipt(VerifyTransactionResponse verifyTransactionResponse, TransactionLog transLog)
         {
-            var request1 = new PdfConverterRequest();
-            var FileByteArray = Array.Empty<byte>();
-
             var transactionName = transLog?.TransactionReferenceNumber.Trim().ToLower() ?? "";
 
             var merchants = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
@@ -277,9 +270,9 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             }
 
             string confirmUrl = $"/api/v1/Payment/verifyPaymentTransaction?&T0dTUY4zM=" + @EncoderAndDecoderKey.EncoderAndDecoder(transLog.TransactionReferenceNumber.TrimEnd(), "Encode");
-            string b64 = await _iBarcodeService.GetBarcode(confirmUrl).ConfigureAwait(false);
+            string qrCodeUrl = await _iBarcodeService.GetBarcode(confirmUrl).ConfigureAwait(false);
 
-            var transactionReceipt = await _iTransactionLogRepository.GetReceiptTemplate(VerifyTransactionResponse, b64, merchants, merchants.ReceiptTemplateRequired);
+            var transactionReceipt = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchants, merchants.ReceiptTemplateRequired);
 
             if (string.IsNullOrWhiteSpace(transactionReceipt))
             {
@@ -293,12 +286,12 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             var outputFilePath = Path.Combine(outputDirectory, fileName);
             if (File.Exists(outputFilePath))
             {
-                var response3 = await File.ReadAllBytesAsync(outputFilePath);
-                return (true, "Receipt retrieved from existing file", fileName, response3);
+                var existingReceipt = await File.ReadAllBytesAsync(outputFilePath);
+                return (true, "Receipt retrieved from existing file", fileName, existingReceipt);
             }
 
 
-            request1 = new PdfConverterRequest
+            var pdfRequest = new PdfConverterRequest
             {
                 HtmlContent = transactionReceipt,
                 OutputDirectoryName = "PdfReceiptGeneratedFiles",
@@ -315,7 +308,7 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             }
 
 
-            FileByteArray = await _iPdfService.ToPdf(request1);
+            var FileByteArray = await _iPdfService.ToPdf(pdfRequest);
 
 
 
