@@ -35,9 +35,8 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
         public async Task<Result<VerifyTransactionResponse>> Handle(VerifyPaymentTransactionQuery request, CancellationToken cancellationToken)
         {
             //TextInfo builtin for title case
-            TextInfo myTI = new CultureInfo("en-US", false).TextInfo;
+            TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
             VerifyTransactionResponse verifyTransactionResponse = new();
-            PdfConverterRequest htmlContentRequest = new PdfConverterRequest();
             var transactionId = "";
             try
             {
@@ -53,17 +52,11 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
 
 
                 var transLog = await _iTransactionLogRepository.GetTransactionLogByTransRefNoAsync(transactionId, cancellationToken);
-                if (transLog == null || transLog == null)
+                if (transLog == null)
                 {
                     return Result.Failure<VerifyTransactionResponse>(new Error("VerifyPaymentError.InvalidTransactionId", $"This transaction id {transactionId} does not exist"));
                 }
                 #region Transaction Details
-                var isParsed = double.TryParse(transLog.AmountPaid?.ToString()?.Trim(), out double transactionAmt);
-                if (isParsed)
-                {
-                    double convertedAmt = transactionAmt;
-                    convertedAmt.ToString("N2");// only show 2 different decimal place
-                }
                 double transAmount = Convert.ToDouble(transLog?.AmountPaid);
                 var formatedAmt = $"{transAmount:n2}";
 
@@ -86,8 +79,7 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
                 }
                 #endregion
 
-                if (transLog?.PaymentGateWayJsonResponse != null
-                    && transLog?.PaymentGateWayJsonResponse != null && transLog.TransactionSuccessful == true)
+                if (transLog?.PaymentGateWayJsonResponse != null && transLog.TransactionSuccessful == true)
                 {
                     var paymentProviderCode = await _iPaymentProviderRepository.GetProviderByNameAsync(transLog.PaymentGateWay, cancellationToken);
                     if (paymentProviderCode == null)
@@ -142,23 +134,23 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
                 }
                 else if (transLog?.TransactionStatusCode == "02")
                 {
-                    VerifyTransactionResponse remitaResponse = new()
+                    VerifyTransactionResponse unsuccessfulResponse = new()
                     {
                         TransactionReferenceNumber = transLog.TransactionReferenceNumber,
                         RevenueName = transLog.RevenueName,
                         AgencyName = transLog.AgencyName,
                         AmountPaid = formatedAmt
                     };
-                    remitaResponse.ReceiptNo = transLog.ReceiptNumber ?? "";
-                    remitaResponse.PaymentReferenceNumber = transLog.PaymentReferenceNumber ?? "";
-                    remitaResponse.PaymentDateTime = formattedDate;
-                    remitaResponse.TransactionDateTime = $"{(string.Format("{0:dddd, d MMMM yyyy}", transLog?.DateCreated))}";
-                    remitaResponse.PayerName = $"{transLog?.Surname} {transLog?.OtherNames}";
-                    remitaResponse.PaymentPeriod = transLog.PaymentPeriod;
-                    remitaResponse.StatusMessage = "Transaction UnSuccessful.";
-                    remitaResponse.Status = false;
-                    remitaResponse.TransactionStatusCode = transLog.TransactionStatusCode;
-                    verifyTransactionResponse = remitaResponse;
+                    unsuccessfulResponse.ReceiptNo = transLog.ReceiptNumber ?? "";
+                    unsuccessfulResponse.PaymentReferenceNumber = transLog.PaymentReferenceNumber ?? "";
+                    unsuccessfulResponse.PaymentDateTime = formattedDate;
+                    unsuccessfulResponse.TransactionDateTime = $"{(string.Format("{0:dddd, d MMMM yyyy}", transLog?.DateCreated))}";
+                    unsuccessfulResponse.PayerName = $"{transLog?.Surname} {transLog?.OtherNames}";
+                    unsuccessfulResponse.PaymentPeriod = transLog.PaymentPeriod;
+                    unsuccessfulResponse.StatusMessage = "Transaction UnSuccessful.";
+                    unsuccessfulResponse.Status = false;
+                    unsuccessfulResponse.TransactionStatusCode = transLog.TransactionStatusCode;
+                    verifyTransactionResponse = unsuccessfulResponse;
                     return Result.Success(verifyTransactionResponse);
                 }
 
@@ -180,7 +172,7 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
                 {
                     return Result.Failure<VerifyTransactionResponse>(verifyTransactionResponse,
                         new Error("VerifyPayment.Verification Unsuccessful",
-                              $"Unable to verify payment for this Transaction Id ({transLog?.TransactionReferenceNumber}). Reason: {myTI.ToTitleCase(result.Error.Name.ToLower())}"));
+                              $"Unable to verify payment for this Transaction Id ({transLog?.TransactionReferenceNumber}). Reason: {textInfo.ToTitleCase(result.Error.Name.ToLower())}"));
                 }
 
                 if (result?.Value != null && result.IsSuccess)
@@ -273,11 +265,6 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
 
         async Task<(bool, string, byte[])> SendReceipt(VerifyTransactionResponse verifyTransactionResponse, TransactionLog? transLog, string receiverEmail, string encodedRequest)
         {
-
-            var htmlContentRequest = new PdfConverterRequest();
-
-
-
             #region fileName for saving to directory - PdfGeneratedDirectory
             var transactionName = (transLog?.TransactionReferenceNumber.Trim().ToLower() + (receiverEmail.Trim().RemoveSpecialCharacters()).ToLower());
             var merchants = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
@@ -288,12 +275,12 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
 
             var qrcodeURLPath = $"/api/v1/Payment/verifyPaymentTransaction?" +
                 $"&T0dTUY4zM={EncoderAndDecoderKey.EncoderAndDecoder(transLog.TransactionReferenceNumber.TrimEnd(),"Encode")}";
-            var barcodeStream = await _iBarcodeService.GetBarcode(qrcodeURLPath).ConfigureAwait(false);
+            var qrCodeUrl = await _iBarcodeService.GetBarcode(qrcodeURLPath).ConfigureAwait(false);
             #endregion
             #region html reeceipt Template
-            string htmlContent = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, barcodeStream, merchants, merchants.ReceiptTemplateRequired);
+            string htmlContent = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchants, merchants.ReceiptTemplateRequired);
 
-            htmlContentRequest = new PdfConverterRequest()
+            var htmlContentRequest = new PdfConverterRequest()
             {
                 HtmlContent = htmlContent
             };
