@@ -35,7 +35,7 @@ public interface ITransactionLogRepository
     /// <summary>
     /// Template use is off unless templateRequire is passed true.
     /// </summary>
-    Task<string> GetReceiptTemplate(VerifyTransactionResponse request,string recepitConfirmQrCode, Merchant merchants,
+    Task<string> GetReceiptTemplate(VerifyTransactionResponse request,string recepitConfirmQrCode, Merchant merchant,
         bool templateRequire=false);
     
     /// <summary>

@@ -433,7 +433,7 @@ LIMIT @Limit";
     /// </summary>
     public async Task<string>? GetReceiptTemplate(VerifyTransactionResponse request,
         string recepitConfirmQrCode,
-        Merchant merchants,
+        Merchant merchant,
         bool templateRequire = false)
     {
 
@@ -448,8 +448,8 @@ LIMIT @Limit";
         // One client serves all four downloads and is disposed when the method returns.
         using var httpClient = new HttpClient();
 
-        string receiptImagePath = GuardChecker.ObjectToString(merchants.ReceiptImagePath) ?? "";
-        string signatureUri = GuardChecker.ObjectToString(merchants.AuthorizedSignature) ?? "";
+        string receiptImagePath = GuardChecker.ObjectToString(merchant.ReceiptImagePath) ?? "";
+        string signatureUri = GuardChecker.ObjectToString(merchant.AuthorizedSignature) ?? "";
         // The QR code, signature and background are all fetched as URLs, so each must be reachable
         // over HTTP to appear on the receipt.
         string qrCodeUri = GuardChecker.ObjectToString(recepitConfirmQrCode) ?? "";
@@ -514,12 +514,12 @@ LIMIT @Limit";
         // Image placeholders get the data URI or an empty string, so a failed download leaves an
         // empty image source.
         content = content.Replace("{{authorizedSignature}}", signatureBase64 ?? "");
-        content = content.Replace("{{stateName}}", WebUtility.HtmlEncode(merchants.Name ?? ""));
+        content = content.Replace("{{stateName}}", WebUtility.HtmlEncode(merchant.Name ?? ""));
         content = content.Replace("{{qrImageCode}}", qrBase64 ?? "");
-        content = content.Replace("{{stateNameUpperCase}}", WebUtility.HtmlEncode(merchants.FullName.ToUpperInvariant() ?? ""));
-        content = content.Replace("{{statePhone}}", WebUtility.HtmlEncode(GuardChecker.ObjectToString(merchants.Phone) ?? ""));
-        content = content.Replace("{{stateEmail}}", WebUtility.HtmlEncode(GuardChecker.ObjectToString(merchants.Email) ?? ""));
-        content = content.Replace("{{urlToUse}}", WebUtility.HtmlEncode("www." + merchants.Url));
+        content = content.Replace("{{stateNameUpperCase}}", WebUtility.HtmlEncode(merchant.FullName.ToUpperInvariant() ?? ""));
+        content = content.Replace("{{statePhone}}", WebUtility.HtmlEncode(GuardChecker.ObjectToString(merchant.Phone) ?? ""));
+        content = content.Replace("{{stateEmail}}", WebUtility.HtmlEncode(GuardChecker.ObjectToString(merchant.Email) ?? ""));
+        content = content.Replace("{{urlToUse}}", WebUtility.HtmlEncode("www." + merchant.Url));
 
         return content;
     }

@@ -262,9 +262,9 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
         {
             var transactionName = transLog?.TransactionReferenceNumber.Trim().ToLower() ?? "";
 
-            var merchants = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
+            var merchant = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
 
-            if (merchants == null)
+            if (merchant == null)
             {
                 return (false, "Transaction successful, Unable to generate receipt. Reason: Technical Issue. Contact Admin.", "", Array.Empty<byte>());
             }
@@ -272,7 +272,7 @@ namespace Application.UseCases.Payments.PrintPaymentTransactions
             string confirmUrl = $"/api/v1/Payment/verifyPaymentTransaction?&T0dTUY4zM=" + @EncoderAndDecoderKey.EncoderAndDecoder(transLog.TransactionReferenceNumber.TrimEnd(), "Encode");
             string qrCodeUrl = await _iBarcodeService.GetBarcode(confirmUrl).ConfigureAwait(false);
 
-            var transactionReceipt = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchants, merchants.ReceiptTemplateRequired);
+            var transactionReceipt = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchant, merchant.ReceiptTemplateRequired);
 
             if (string.IsNullOrWhiteSpace(transactionReceipt))
             {

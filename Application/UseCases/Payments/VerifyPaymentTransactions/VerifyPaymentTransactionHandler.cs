@@ -267,8 +267,8 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
         {
             #region fileName for saving to directory - PdfGeneratedDirectory
             var transactionName = (transLog?.TransactionReferenceNumber.Trim().ToLower() + (receiverEmail.Trim().RemoveSpecialCharacters()).ToLower());
-            var merchants = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
-            if (merchants == null)
+            var merchant = _iMerchantTenantProvider.GetMerchant(_merchantRepository);
+            if (merchant == null)
             {
                 return (false, $"Transaction successful, Unable to send receipt to {receiverEmail}. Reason: Technical Issue. Contact Admin.", []);
             }
@@ -278,7 +278,7 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
             var qrCodeUrl = await _iBarcodeService.GetBarcode(qrcodeURLPath).ConfigureAwait(false);
             #endregion
             #region html reeceipt Template
-            string htmlContent = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchants, merchants.ReceiptTemplateRequired);
+            string htmlContent = await _iTransactionLogRepository.GetReceiptTemplate(verifyTransactionResponse, qrCodeUrl, merchant, merchant.ReceiptTemplateRequired);
 
             var htmlContentRequest = new PdfConverterRequest()
             {
@@ -325,14 +325,14 @@ namespace Application.UseCases.Payments.VerifyPaymentTransactions
             #region HTML MAIL TEMPLATE
             var templateParams = new DynamicParameters();
             templateParams.Add("@Name", names);
-            templateParams.Add("@StateLogo", merchants.AuthorizedSignature);
+            templateParams.Add("@StateLogo", merchant.AuthorizedSignature);
             templateParams.Add("@DocumentTitle", subject);
             templateParams.Add("@CompanyCredit", "A Product of REEMS Powered by Northwind Solutions.");
             var htmlText = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "HtmlTemplates", "PayResponseBodyMail.html"));
             htmlText = htmlText.Replace("##PayerName##", System.Net.WebUtility.HtmlEncode(names));
             htmlText = htmlText.Replace("##DateCreated##", System.Net.WebUtility.HtmlEncode(transLog.DateCreated.ToLongDateString()));
-            htmlText = htmlText.Replace("##TransactionStateName##", System.Net.WebUtility.HtmlEncode(merchants.FullName));
-            htmlText = htmlText.Replace("##ContactEmail##", System.Net.WebUtility.HtmlEncode(merchants.Email));
+            htmlText = htmlText.Replace("##TransactionStateName##", System.Net.WebUtility.HtmlEncode(merchant.FullName));
+            htmlText = htmlText.Replace("##ContactEmail##", System.Net.WebUtility.HtmlEncode(merchant.Email));
             #endregion 
             var attachments = new List<string>(1)
             {
