@@ -134,7 +134,6 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
         parameters.Add("@ErrId", null, DbType.Int32, ParameterDirection.Output, null);
         parameters.Add("@return_value", dbType: DbType.Int32, direction: ParameterDirection.ReturnValue);
 
-        using var connection = _iDapperFactory.CreateConnection();
         await _iDapperFactory.ExecuteAsync(ApplicationConstants.GenerateUniqueTransRefNo,
                                            parameters,
                                            CommandType.StoredProcedure);
@@ -173,7 +172,7 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
 
         var transLog = await GetByIdAsync(transactionRefNo, cancellationToken);
         // Everything below needs an existing log; an unknown reference skips to the final return.
-        if (transLog != null || transLog is not null)
+        if (transLog != null)
         {
             // A log already paid keeps its receipt, its success and its upload flags: a reply that
             // comes again writes nothing and is answered with what the log holds.
@@ -186,11 +185,10 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
             }
 
             string amountPaid = Convert.ToString(transLog.AmountPaid);
-            string transactionRefNumber = Convert.ToString(transLog.TransactionReferenceNumber);
 
             // Stripping the dot turns the stored amount into a digit string, e.g. "1500.00"
             // becomes "150000".
-            string amountPaced = string.Concat(amountPaid.Split('.'));
+            string amountPaidDigits = string.Concat(amountPaid.Split('.'));
 
             // The reply amount loses its dots and then its commas, e.g. "1,500.00" becomes
             // "150000" and matches the example above; a blank reply becomes "0". Both sides must
@@ -201,10 +199,8 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
 
             // Convert.ToInt64 throws a FormatException if either string still holds anything other
             // than digits and a sign.
-            if (Convert.ToInt64(responseAmount) == Convert.ToInt64(amountPaced))
+            if (Convert.ToInt64(responseAmount) == Convert.ToInt64(amountPaidDigits))
             {
-                string date = DateTime.Today.ToString("ddMMyyyy");
-
                 string rand = AppWebExtension.GetDigitRandomNumbers();
 
                 // Drops the last character of the configured provider code, e.g. "ABC1" gives
@@ -257,7 +253,7 @@ public class TransactionLogRepository : RepositoryAsync<TransactionLog, Transact
             }
             // Checked separately after the matching-amount block, so a mismatch always ends with
             // this DTO and response.
-            if (Convert.ToInt64(responseAmount) != Convert.ToInt64(amountPaced))
+            if (Convert.ToInt64(responseAmount) != Convert.ToInt64(amountPaidDigits))
             {
                 // The message shows the reply amount as it came, not the digit string compared above.
                 _ = double.TryParse(replyAmount, out var replyAmountShown);
@@ -438,11 +434,11 @@ LIMIT @Limit";
     {
 
         // HTML Template path
-        string getTempPath = Path.Combine(Directory.GetCurrentDirectory(), "HtmlTemplates", "PaymentOnlineReceipt.html");
+        string templatePath = Path.Combine(Directory.GetCurrentDirectory(), "HtmlTemplates", "PaymentOnlineReceipt.html");
 
-        if (!File.Exists(getTempPath))
+        if (!File.Exists(templatePath))
         {
-            throw new FileNotFoundException("Receipt HTML template file not found.", getTempPath);
+            throw new FileNotFoundException("Receipt HTML template file not found.", templatePath);
         }
 
         // One client serves all four downloads and is disposed when the method returns.
@@ -463,7 +459,7 @@ LIMIT @Limit";
         string stateLogoBase64 = await ConvertImageUrlToBase64Async(_appSettings.StateLogoUrl, httpClient);
 
         // Read HTML content from the template
-        string content = File.ReadAllText(getTempPath);
+        string content = File.ReadAllText(templatePath);
 
         // A value of its own, because the {{backgroundImagePath}} replacement further down runs
         // after the one in the branch below.
