@@ -119,7 +119,7 @@ public class ElvelixPaymentService : IElvelixPaymentService
    {
        // The relative path has no leading slash, so it is appended to the BaseAddress path.
        // VerifyPayment uses "/api/..." instead, which resolves from the host root.
-       return await _httpClient.PostAsync("api/Payments/Initialize", paymentRequestContent, cancellationToken);
+       return await _httpClient.PostAsync(ServiceMethods.ElvelixInitializePaymentMethod, paymentRequestContent, cancellationToken);
    });
 
 
@@ -213,7 +213,7 @@ public class ElvelixPaymentService : IElvelixPaymentService
                 .WaitAndRetryAsync(5, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)))
                 .ExecuteAsync(async () =>
                 {
-                    return await _httpClient.PostAsync("/api/Payments/VerifyPayment", paymentRequestContent, cancellationToken);
+                    return await _httpClient.PostAsync(ServiceMethods.ElvelixVerifyPaymentPaymentMethod, paymentRequestContent, cancellationToken);
                 });
 
             if (response.IsSuccessStatusCode)

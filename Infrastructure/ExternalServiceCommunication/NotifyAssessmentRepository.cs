@@ -96,7 +96,7 @@ namespace Infrastructure.ExternalServiceCommunication
             try
             {
                 var jsonPayload = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                using HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
+                using HttpResponseMessage response = await _httpClient.PostAsync(ServiceMethods.ICMAAssessmentPaymentNotificationMethod, jsonPayload, cancellationToken);
                 // The body is read before the status check so an error reply's StatusMessage can
                 // describe the failure; a body that is not JSON reads as null.
                 var apiResponse = await ReadMessageAsync(response, cancellationToken);
@@ -190,7 +190,7 @@ namespace Infrastructure.ExternalServiceCommunication
                         PlatFormName = _appSettings.PlatformName
                     };
                     var jsonPayload = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                    using HttpResponseMessage response = await _httpClient.PostAsync("api/v1/Invoice/int/processAssessmentTransaction", jsonPayload, cancellationToken);
+                    using HttpResponseMessage response = await _httpClient.PostAsync(ServiceMethods.ICMAAssessmentPaymentNotificationMethod, jsonPayload, cancellationToken);
                     apiResponse = await ReadMessageAsync(response, cancellationToken);
 
                     if (response.IsSuccessStatusCode)

@@ -124,7 +124,7 @@ public class NotifyPaymentCollectionService(
                     ), Encoding.UTF8, "application/json");
 
                 var response =
-                    await _httpClient.PostAsync("api/v1/PaymentCollections/payment-notification", requestPayLoad,
+                    await _httpClient.PostAsync(ServiceMethods.ICMAPaymentNotificationMethod, requestPayLoad,
                         cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
@@ -268,7 +268,7 @@ public class NotifyPaymentCollectionService(
                         "application/json"
                     );
 
-                var response = await _httpClient.PostAsync("api/v1/PaymentCollections/payment-notification", requestPayLoad, cancellationToken);
+                var response = await _httpClient.PostAsync(ServiceMethods.ICMAPaymentNotificationMethod, requestPayLoad, cancellationToken);
 
                 if (response.IsSuccessStatusCode)
                 {
