@@ -48,10 +48,10 @@ public class ElvelixPaymentService : IElvelixPaymentService
 
             // Trailing spaces are removed before encoding, so the id in the callback differs from
             // request.TransactionId whenever that value ends in spaces.
-            var EncryptedTransactionId = AppWebExtension.Base64UrlEncode(request.TransactionId.TrimEnd());
+            var encodedTransactionId = AppWebExtension.Base64UrlEncode(request.TransactionId.TrimEnd());
 
             // The encoded id travels as the T0dTUY4zM query value that verify reads back.
-            var callBackUrl = _appSettings.ElvelixCallBackUrl + "?&T0dTUY4zM=" + EncryptedTransactionId;
+            var callBackUrl = _appSettings.ElvelixCallBackUrl + "?&T0dTUY4zM=" + encodedTransactionId;
 
             // This sets the header on the shared HttpClient, so every later request on this client
             // carries it. The leading space added above is removed again by Trim, so only the key
@@ -67,10 +67,9 @@ public class ElvelixPaymentService : IElvelixPaymentService
 
             var payerName = request.Surname + " " + request.OtherNames;
 
-            // The amount goes through decimal to double, so a value such as "1500.50" becomes
-            // 1500.5 in the metadata. A non-numeric AmountPaid throws here and ends up in the
-            // general catch.
-            var paymentRequestModel = new PostPaymentMetadataDetails((double)Convert.ToDecimal(request.AmountPaid), agencyCode, request.AgencyName, request.RevenueCode, request.RevenueName, "", "", assessmentNo, payerName);
+            // The amount goes from decimal to double, so a value such as 1500.50 becomes 1500.5 in
+            // the metadata.
+            var paymentRequestModel = new PostPaymentMetadataDetails((double)request.AmountPaid, agencyCode, request.AgencyName, request.RevenueCode, request.RevenueName, "", "", assessmentNo, payerName);
 
             var paymentRevenueItemsMetadata = new List<PostPaymentMetadataDetails>(1) { paymentRequestModel };
 

@@ -25,8 +25,8 @@ namespace Infrastructure.ExternalServiceCommunication
 
             services.AddHttpClient<INotifyPaymentCollectionService, NotifyPaymentCollectionService>((serviceProvider, httpClient) =>
             {
-                var elvelixPaymentCollectionToken = serviceProvider.GetRequiredService<IOptions<AppSettings>>().Value.PaymentCollectionServiceBaseUrl?.TrimEnd('/') + "/";
-                httpClient.BaseAddress = new Uri(elvelixPaymentCollectionToken);
+                var paymentCollectionServiceBaseUrl = serviceProvider.GetRequiredService<IOptions<AppSettings>>().Value.PaymentCollectionServiceBaseUrl?.TrimEnd('/') + "/";
+                httpClient.BaseAddress = new Uri(paymentCollectionServiceBaseUrl);
                 httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
             });
             
@@ -34,8 +34,8 @@ namespace Infrastructure.ExternalServiceCommunication
             {
                 // Same trailing-slash normalization; NotifyAssessmentRepository posts to a
                 // relative path that depends on it.
-                var appSettings = serviceProvider.GetRequiredService<IOptions<AppSettings>>().Value.AssesmentRepositoryServiceBaseUrl?.TrimEnd('/') + "/";
-                httpClient.BaseAddress = new Uri(appSettings);
+                var assessmentRepositoryServiceBaseUrl = serviceProvider.GetRequiredService<IOptions<AppSettings>>().Value.AssesmentRepositoryServiceBaseUrl?.TrimEnd('/') + "/";
+                httpClient.BaseAddress = new Uri(assessmentRepositoryServiceBaseUrl);
 
             });
 

@@ -161,8 +161,6 @@ namespace Infrastructure.ExternalServiceCommunication
                 }
 
 
-                var transLog = transLogList?.FirstOrDefault();
-
                 foreach (var request in transLogList)
                 {
                     // Provider and channel codes come from this log's gateway.

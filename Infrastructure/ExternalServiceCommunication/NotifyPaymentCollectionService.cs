@@ -338,12 +338,12 @@ public class NotifyPaymentCollectionService(
     private PaymentNotificationRequest CreateCollectionReportInputObject(CollectionReportsRequest collectionReports,
         string merchantCode, string paymentProviderCode)
     {
-        var collectionReportRequestList = new PaymentNotificationRequest
+        var paymentNotificationRequest = new PaymentNotificationRequest
         {
             Request = null
         };
 
-        collectionReportRequestList.Input = new CollectionReportInput
+        paymentNotificationRequest.Input = new CollectionReportInput
         {
             ColProviderCode = paymentProviderCode,
             MerchantCode = merchantCode,
@@ -354,7 +354,7 @@ public class NotifyPaymentCollectionService(
             ],
             ClientIpAddress = ""
         };
-        return collectionReportRequestList;
+        return paymentNotificationRequest;
     }
 
     private async Task<bool> UpdatePaymentNotifyToCollectionServiceAsync(TransactionLog request,
