@@ -112,20 +112,20 @@ namespace Infrastructure.ExternalServiceCommunication
         /// </summary>
         private int GetLastLoggedGatewayIndex(string? excludeFailProvider = null)
         {
-            PaymentTransactionLogs? providerForOnePriority = null;
+            PaymentTransactionLogs? lastLog = null;
 
             if (!string.IsNullOrWhiteSpace(excludeFailProvider))
             {
                 // Only successful logs from other gateways are read here. This keeps the excluded
                 // gateway's failed attempts from deciding where the rotation resumes.
-                providerForOnePriority = _dbContext.PaymentTransactionLogs
+                lastLog = _dbContext.PaymentTransactionLogs
                         .Where(x => (x.PaymentProviderName != excludeFailProvider) && (x.TransactionStatus == true))
                         .OrderByDescending(p => p.CreatedOn)
                         .FirstOrDefault();
 
-                if (providerForOnePriority is not null)
+                if (lastLog is not null)
                 {
-                    return providerForOnePriority.PaymentProviderIndex;
+                    return lastLog.PaymentProviderIndex;
                 }
                 else
                 {
@@ -134,10 +134,10 @@ namespace Infrastructure.ExternalServiceCommunication
             }
             else
             {
-                providerForOnePriority = _dbContext.PaymentTransactionLogs.OrderByDescending(p => p.CreatedOn).FirstOrDefault();
-                if (providerForOnePriority is not null)
+                lastLog = _dbContext.PaymentTransactionLogs.OrderByDescending(p => p.CreatedOn).FirstOrDefault();
+                if (lastLog is not null)
                 {
-                    return providerForOnePriority.PaymentProviderIndex;
+                    return lastLog.PaymentProviderIndex;
                 }
                 else
                 {
@@ -237,11 +237,11 @@ VALUES(@Id, @PaymentProviderIndex, @ProviderId, @PaymentProviderName, @Amount, @
             {
                 var defaultFailureCount = 1;
 
-                var chechDataExist = await _dbContext.PaymentGatewayFailureLogs.AsNoTracking()
+                var existingFailureLog = await _dbContext.PaymentGatewayFailureLogs.AsNoTracking()
                                         .Where(x => x.PaymentProviderName == paymentProviderName)
                                         .FirstOrDefaultAsync();
 
-                if (chechDataExist is null)
+                if (existingFailureLog is null)
                 {
                     var sql = @"INSERT INTO ""Gateway"".""PaymentGatewayFailureLogs""
 (""Id"", ""PaymentProviderName"", ""PaymentProviderId"", ""FailureCount"" , ""LastUpdatedOn"")
@@ -263,7 +263,7 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
                 {
                     // The new count is the value read a moment ago plus one. Two calls for the
                     // same gateway that read the same value both write the same result.
-                    defaultFailureCount = chechDataExist?.FailureCount ?? 0;
+                    defaultFailureCount = existingFailureLog?.FailureCount ?? 0;
 
                     defaultFailureCount = defaultFailureCount + 1;
 
@@ -277,7 +277,7 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
 
                     object? parameter = new
                     {
-                        ProviderId = chechDataExist.PaymentProviderId.Value,
+                        ProviderId = existingFailureLog.PaymentProviderId.Value,
                         LastUpdatedOn = _iDateTimeService.NowUtc,
                         FailureCount = defaultFailureCount,
                     };
@@ -341,7 +341,6 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
         {
             try
             {
-                var response = new PostTransactionResponse();
                 Result<InitializePaymentsResponseDetails>? result;
                 switch (paymentProviderName)
                 {
@@ -432,7 +431,6 @@ VALUES(@Id, @PaymentProviderName, @PaymentProviderId, @FailureCount, @LastUpdate
         {
             try
             {
-                var response = new VerifyPaymentTransactionResponse();
                 var paymentProviderName = request.PaymentGateWay;
 
                 switch (paymentProviderName)
