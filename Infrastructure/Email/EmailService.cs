@@ -221,7 +221,7 @@ internal sealed class EmailService : IEmailService
     {
         try
         {
-            using var _smtpClient = new System.Net.Mail.SmtpClient(_mailSettings.SmtpHost, _mailSettings.SmtpPort);
+            using var smtpClient = new System.Net.Mail.SmtpClient(_mailSettings.SmtpHost, _mailSettings.SmtpPort);
 
             // When the recipient is null or blank, the message goes to DevelopmentEmail instead.
             var recipientAddress = string.IsNullOrWhiteSpace(recipient?.Value)
@@ -238,7 +238,7 @@ internal sealed class EmailService : IEmailService
 
             mailMessage.To.Add(recipientAddress);
 
-            await _smtpClient.SendMailAsync(mailMessage);
+            await smtpClient.SendMailAsync(mailMessage);
         }
         catch (Exception ex)
         {

@@ -23,9 +23,9 @@ namespace PaymentsOnline.Api.Extensions
                 }
             });
 
-            var descriptionss = app.DescribeApiVersions();
+            var versionDescriptions = app.DescribeApiVersions();
 
-            foreach (var description in descriptionss)
+            foreach (var description in versionDescriptions)
             {
                 // Add Scalar API Reference for each version
                 app.MapScalarApiReference(opt =>

@@ -34,7 +34,7 @@ namespace Application.Abstractions.ExternalServiceCommunication
         {
             if(merchantCode == "DALVEVO")
             {
-                return (IPaymentService<IPaymentRequestModel, IPaymentResponseModel>)new ElvelixPaymentServiceNew();
+                return new ElvelixPaymentServiceNew();
             }
             throw new NotImplementedException();
         }
