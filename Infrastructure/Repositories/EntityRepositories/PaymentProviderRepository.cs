@@ -68,7 +68,7 @@ namespace Infrastructure.Repositories.EntityRepositories
         /// code, which one comes back is not fixed because the query has no ORDER BY. Null when
         /// nothing matches.
         /// </summary>
-        public async Task<PaymentProviderRevenueMappingDto?> GetPaymentProvidersByRevenueCodeAsync2(string revenueCode,
+        public async Task<PaymentProviderRevenueMappingDto?> GetRevenueMappingDtoByRevenueCodeAsync(string revenueCode,
             CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(revenueCode))
@@ -122,7 +122,7 @@ namespace Infrastructure.Repositories.EntityRepositories
         /// <summary>
         /// Same filter as the method above, but the PaymentProvider navigation is not loaded.
         /// </summary>
-        public async Task<PaymentProviderRevenueMapping?> GetPaymentProvidersByRevenueCodeAsync1(string revenueCode,
+        public async Task<PaymentProviderRevenueMapping?> GetRevenueMappingByRevenueCodeAsync(string revenueCode,
             CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(revenueCode))
