@@ -142,7 +142,7 @@ public static class DependencyInjection
         services.AddScoped<IUnitOfWork>(sp =>
             sp.GetRequiredService<ApplicationDbContext>());
 
-        // ✅ Register Exception Handler
+        // Register Exception Handler
         services.AddSingleton<IHandleException, Application.Exceptions.HandleException>();
 
         services.AddSingleton<Application.Dapper.IDapperFactory>(sp =>

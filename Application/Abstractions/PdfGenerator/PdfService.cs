@@ -384,7 +384,7 @@ namespace Application.Abstractions.PdfGenerator
                 {
                     PaperSize = (PechkinPaperSize)paperSize,
                     ColorMode = ColorMode.Color,
-                    Orientation = orientation, // ✅ Portrait or Landscape   
+                    Orientation = orientation, // Portrait or Landscape   
                     DPI = 300,
                 },
                 Objects =
